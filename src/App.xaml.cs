@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ObbeLix.Client
+{
+    public partial class App : Application
+    {
+    }
+}
