@@ -1196,7 +1196,7 @@ namespace ObbeLix.Client.ViewModels
 
             try
             {
-                var games = await _api.GetPublicGames(page: 1, pageSize: 50);
+                var games = await _api.GetPublicGames(page: 1, size: 50);
                 if (games != null && games.Count > 0)
                 {
                     PublicGames.Clear();

@@ -32,7 +32,11 @@ public partial class PlayerPanel : UserControl
                 vm.PropertyChanged += (_, e) =>
                 {
                     if (e.PropertyName == nameof(vm.IsConnected) && vm.IsConnected)
+                    {
                         _detailHidden = false;
+                        // HideDetail_Click 设的本地值会压住样式触发器；新的连接要重新显示详情。
+                        Dispatcher.BeginInvoke(() => _lobbyDetailOverlay?.ClearValue(VisibilityProperty));
+                    }
                 };
             }
         };
