@@ -183,7 +183,7 @@ namespace ObbeLix.Client.Views
                 // the config file alone.
                 if (_vm != null)
                 {
-                    _vm.CheckGameServerStatus(includeStore: false);
+                    _vm.CheckGameServerStatus(false);
                     // Status and ports are refreshed before SvAllReady and SvGameIPCorrect are
                     // read.
                     await _vm.CheckPortsAsync();

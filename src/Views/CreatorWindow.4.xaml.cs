@@ -214,7 +214,7 @@ namespace ObbeLix.Client.Views
         {
             // Skips while fixes are already running or when nothing is queued.
             if (_fixing || _pendingIssues.Count == 0) return;
-            await RunPendingFixesAsync(true);
+            await RunFixesAsync(true);
         }
 
         private static string BuildAnalysisSummary(System.Collections.Generic.List<(string Issue, Func<Task<bool>> Fix)> issues)
@@ -315,7 +315,7 @@ namespace ObbeLix.Client.Views
             if (_vm != null)
             {
                 // Process state is refreshed before the ports so SvAllReady reflects both.
-                _vm.CheckGameServerStatus(force: false);   // 刷新进程状态
+                _vm.CheckGameServerStatus(false);   // 刷新进程状态
                 await _vm.CheckPortsAsync();                 // 刷新端口
                 if (_vm.SvAllReady) return (true, "端口 7000/7100/7200 已监听");
                 var miss = new System.Collections.Generic.List<string>();
@@ -371,7 +371,7 @@ namespace ObbeLix.Client.Views
             if (string.IsNullOrWhiteSpace(found) && _vm != null)
             {
                 // 已启动的嵌入式引擎：进程推断兜底（进程快照，不 Process.Start）
-                try { _vm.CheckGameServerStatus(force: false); } catch { }
+                try { _vm.CheckGameServerStatus(false); } catch { }
                 string p = _vm.SvDetectedPath;
                 if (!string.IsNullOrWhiteSpace(p) && IsServerRoot(p)) found = p;
             }
@@ -491,7 +491,7 @@ namespace ObbeLix.Client.Views
                 {
                     // At most ten issues are listed. For example, 13 pending issues give ten lines
                     // plus "… 另有 3 项".
-                    string descs = string.Join(Environment.NewLine, _pendingIssues.Take(10).Select(i => "· " + i.Issue));
+                    string descs = string.Join(Environment.NewLine, _pendingIssues.Take(10).Select(i => "· " + i.desc));
                     if (_pendingIssues.Count > 10) descs += Environment.NewLine + $"… 另有 {_pendingIssues.Count - 10} 项";
                     if (!DarkDialog.ShowConfirm($"还有 {_pendingIssues.Count} 项预检问题未修复：{Environment.NewLine}{Environment.NewLine}{descs}{Environment.NewLine}{Environment.NewLine}不修复直接进行下一步，可能导致版本无法启动或功能异常。{Environment.NewLine}确定不修复，直接继续吗？", "预检问题未修复"))
                         return;

@@ -28,7 +28,7 @@ public partial class CreatorWindow : Window
             lines.Add($"预检问题 {_pendingIssues.Count} 项未修复：");
             // At most 8 pending issues are listed and the rest are counted: 11 issues give 8 lines
             // plus "另有 3 项".
-            lines.AddRange(_pendingIssues.Take(8).Select(i => "· " + i.Message));
+            lines.AddRange(_pendingIssues.Take(8).Select(i => "· " + i.desc));
             if (_pendingIssues.Count > 8) lines.Add($"… 另有 {_pendingIssues.Count - 8} 项");
             lines.Add("");
         }
@@ -378,7 +378,7 @@ public partial class CreatorWindow : Window
                 await AnalyzeVersionAsync(); // 重新预检（驱动启动点）
                 if (_pendingIssues.Count == 0) break;
                 AppendValidateLog($"🛠 自动修复 {_pendingIssues.Count} 项预检问题…");
-                if (!await RunPendingFixesAsync(showResult: false)) return;
+                if (!await RunFixesAsync(interactive: false)) return;
             }
             if (_pendingIssues.Count > 0)
             {
@@ -558,8 +558,8 @@ public partial class CreatorWindow : Window
             _engineVerified = true;
         }
 
-        // The cache directory is deleted only after a successful pack and kept when packing fails.
-        var outputDir = DorrolixPackager.NewPackDir; // 打包缓存目录（打包成功后删除）
+        // The pack is written into the game library, where it stays for deploy, publish and upload.
+        var outputDir = DorrolixPackager.NewPackDir; // 游戏库目录（生成的 .ggmz 保留在此）
         Directory.CreateDirectory(outputDir);
         string fileName = "DORROLIX_" + DorrolixPackager.SanitizeFileName(TxtName.Text) + ".ggmz";
         var engine = CmbEngine.SelectedItem?.ToString() ?? "";
@@ -611,11 +611,11 @@ public partial class CreatorWindow : Window
                 await Task.Run(() => DorrolixPackager.Pack(_versionRoot!, engine, outputPath, metaJson, images));
                 Dispatcher.Invoke(() =>
                 {
-                    // 打完即关闭本次缓存目录（打包失败时保留供排查）
-                    try { Directory.Delete(outputDir, true); } catch { }
+                    // 新包留在游戏库，供部署 / 发布 / 上传使用
+                    _packedZipPath = outputPath;
                     LblPackStatus.Text = $"✅ 验证通过 · 原生动态链接已生成 · 引擎已关闭";
                     ClearActionBusy();
-                    ShowStep(5); // 第 5 步显示 URL
+                    ShowStep(4); // 留在第 4 步：显示「立即部署」「发布」
                 });
             }
             catch (Exception ex)

@@ -461,7 +461,7 @@ namespace ObbeLix.Client.Views
             }
         }
 
-        private async Task RunStep(int step, Func<Task<bool>> action, string failHint)
+        private async Task RunStep(int step, Func<Task<bool>> action, string failHint = "")
         {
             StepIcon(step).Text = "🔄"; StepIcon(step).Foreground = B("StatusGold");
             bool ok;
@@ -597,7 +597,7 @@ namespace ObbeLix.Client.Views
                     // ExecutablePath.
                     try
                     {
-                        if (IsPathUnderRoot(p.MainModule?.FileName, rootFull)) return true;
+                        if (IsUnderRoot(p.MainModule?.FileName, rootFull)) return true;
                     }
                     catch { }
                     finally { p.Dispose(); }
@@ -611,7 +611,7 @@ namespace ObbeLix.Client.Views
                 using var searcher = new System.Management.ManagementObjectSearcher("SELECT ExecutablePath FROM Win32_Process WHERE Name IN (" + names + ")");
                 foreach (System.Management.ManagementBaseObject mo in searcher.Get())
                 {
-                    if (IsPathUnderRoot(mo["ExecutablePath"]?.ToString(), rootFull)) return true;
+                    if (IsUnderRoot(mo["ExecutablePath"]?.ToString(), rootFull)) return true;
                 }
             }
             catch { }

@@ -247,9 +247,9 @@ public partial class CreatorWindow : Window
     private async Task SwitchTab(int tab)
     {
         _currentTab = tab;
-        SetTabActive(TabDrafts, tab == 0);
-        SetTabActive(TabPublished, tab == 1);
-        SetTabActive(TabRevenue, tab == 2);
+        ApplyTabActive(TabDrafts, tab == 0);
+        ApplyTabActive(TabPublished, tab == 1);
+        ApplyTabActive(TabRevenue, tab == 2);
         // Drafts and published entries share one list control. Only the revenue tab swaps in a
         // separate panel.
         DraftList.Visibility = tab == 2 ? Visibility.Collapsed : Visibility.Visible;

@@ -50,17 +50,12 @@ namespace ObbeLix.Client.Views
         // 标签芯片
         private readonly List<Button> _tagChips = new();
 
-        private static readonly string[] TagOptions =
-            { "高爆率", "免费", "赛车", "竞速", "情侣双人", "音乐", "打击", "动作", "轻松闲暇", "三职业", "角色扮演（RPG）", "复古" };
-
         // 已确认，允许直接关闭
         private bool _allowClose;
 
         // 外部指定目录时不恢复上次的制作目录
         private bool _suppressRootRestore;
         private bool _lastAllRunning;
-        // 正在截图
-        private bool _capturingShot;
 
         private string _versionRoot = "";
         private string _launchExe;
@@ -83,7 +78,6 @@ namespace ObbeLix.Client.Views
         private DateTime _funcTestStartedAt = DateTime.MinValue;
 
         private string _packedZipPath;
-        private static readonly string[] ServerProcessNames;
         ObbeLix.Client.Helpers.EngineSignature.CompareResult _lastEngineCompare;
         private bool _engineReplacing;
 
