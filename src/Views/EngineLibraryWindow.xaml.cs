@@ -184,7 +184,7 @@ namespace ObbeLix.Client.Views
 
             // The quote is requested only after a path is chosen, so cancelling the save dialog
             // sends no request.
-            var quote = await _api.QuoteEnginePackDownload(row.Item.Id);
+            (bool ok, long charge, bool owned, long contribution, bool purchased, string? message) quote = await _api.QuoteEnginePackDownload(row.Item.Id);
             if (!quote.ok)
             {
                 DarkDialog.ShowWarning(string.IsNullOrWhiteSpace(quote.message) ? "获取费用失败，请稍后重试。" : quote.message);
@@ -203,7 +203,7 @@ namespace ObbeLix.Client.Views
                     "下载组件包");
                 if (!charged) return;
             }
-            else if (quote.purchased && !quote.charged)
+            else if (quote.purchased && !quote.owned)
             {
                 TxtStatus.Text = "该组件包已购买，本次下载不再扣费。";
             }
@@ -216,7 +216,7 @@ namespace ObbeLix.Client.Views
             // Starting from DateTime.MinValue lets the first progress report always pass the
             // throttle.
             var lastUi = DateTime.MinValue;
-            var res = await _api.DownloadEnginePack(row.Item.Id, dlg.FileName, (read, total) =>
+            (bool ok, string? message, long charged) res = await _api.DownloadEnginePack(row.Item.Id, dlg.FileName, (read, total) =>
             {
                 // Progress reports arriving within 150 ms of the last shown one are dropped, so
                 // the UI updates at most about six or seven times per second. Because of this the
@@ -295,6 +295,13 @@ namespace ObbeLix.Client.Views
             // 点按钮时不重复切换
             if (e.OriginalSource is DependencyObject src && FindAncestor<ButtonBase>(src) != null) return;
             row.Expanded = !row.Expanded;
+        }
+
+        /// <summary>沿可视树向上查找第一个 T 类型的祖先（含自身）。</summary>
+        private static T? FindAncestor<T>(DependencyObject? d) where T : DependencyObject
+        {
+            while (d != null && d is not T) d = VisualTreeHelper.GetParent(d);
+            return d as T;
         }
 
         // 简介超过一行时再显示「详情」；尺寸变化时延迟测量（折叠时显示 1 行）

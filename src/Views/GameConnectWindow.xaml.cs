@@ -16,6 +16,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
+using Path = System.IO.Path;
 using ObbeLix.Client.Helpers;
 using ObbeLix.Client.ViewModels;
 
@@ -267,14 +268,14 @@ namespace ObbeLix.Client.Views
                         try { p.Kill(); } catch { }
                     await Task.Delay(500);
                 }
-                string clientData = _vm.PlayerGameFolderPath;
-                if (string.IsNullOrWhiteSpace(clientData) || !Directory.Exists(clientData))
+                string testClientData = _vm.PlayerGameFolderPath;
+                if (string.IsNullOrWhiteSpace(testClientData) || !Directory.Exists(testClientData))
                 {
                     DarkDialog.ShowInfo("请先在系统设置中配置客户端目录。");
                     return;
                 }
-                clientData = Path.Combine(clientData, "Data");
-                if (!Directory.Exists(clientData)) Directory.CreateDirectory(clientData);
+                testClientData = Path.Combine(testClientData, "Data");
+                if (!Directory.Exists(testClientData)) Directory.CreateDirectory(testClientData);
                 int fileCount = Directory.GetFiles(patchData, "*", SearchOption.AllDirectories).Length;
                 LblPatchStatus.Visibility = Visibility.Visible;
                 LblPatchStatus.Text = $"正在复制补丁... 0 / {fileCount}";
@@ -284,7 +285,7 @@ namespace ObbeLix.Client.Views
                     foreach (var srcFile in Directory.GetFiles(patchData, "*", SearchOption.AllDirectories))
                     {
                         var rel = Path.GetRelativePath(patchData, srcFile);
-                        var dest = Path.Combine(clientData, rel);
+                        var dest = Path.Combine(testClientData, rel);
                         var destDir = Path.GetDirectoryName(dest);
                         if (!string.IsNullOrWhiteSpace(destDir) && !Directory.Exists(destDir))
                             Directory.CreateDirectory(destDir);

@@ -673,9 +673,9 @@ namespace ObbeLix.Client.Views
                 return;
             }
 
-            // serverRootOverride points the connect dialog at this package's server instead of the
+            // configDir points the connect dialog at this package's server instead of the
             // one currently selected.
-            var dialog = new GameConnectWindow(_vm, gameMode: true, serverRootOverride: serverRoot)
+            var dialog = new GameConnectWindow(_vm, isTestLogin: true, configDir: serverRoot)
             {
                 Owner = this
             };

@@ -529,6 +529,19 @@ public partial class GameLibraryPanel : UserControl
         }
     }
 
+    /// <summary>深度优先查找容器下第一个 T 类型的可视子元素。</summary>
+    private static T? FindChild<T>(DependencyObject parent) where T : DependencyObject
+    {
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+        {
+            var child = VisualTreeHelper.GetChild(parent, i);
+            if (child is T found) return found;
+            var deeper = FindChild<T>(child);
+            if (deeper != null) return deeper;
+        }
+        return null;
+    }
+
     private void FilterBtn_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not Button btn || btn.Content == null) return;

@@ -344,7 +344,7 @@ namespace ObbeLix.Client.Views
                     return;
                 }
 
-                var quote = await _api.QuoteFastDownload(_page.Id);
+                (bool Ok, long Cost, long SizeMb, long FreeRemaining, bool HasFile, string? Message) quote = await _api.QuoteFastDownload(_page.Id);
                 if (!quote.Ok)
                 {
                     // 接口暂时不可用时提供重试，避免按钮永久消失
@@ -643,7 +643,7 @@ namespace ObbeLix.Client.Views
             {
                 var mainVm = Application.Current.MainWindow?.DataContext as ViewModels.MainViewModel;
                 if (mainVm != null && mainVm.IsLoggedIn)
-                    mainVm.RefreshAccountInfo(forceAccount: true);
+                    mainVm.RefreshAccountInfo(true);
             }
         }
 
@@ -823,7 +823,7 @@ namespace ObbeLix.Client.Views
                 // RunDownloadAsync use it instead of fetching a slow URL.
                 _activeDownloadUrl = result.Url;
                 var mainVm = Application.Current.MainWindow?.DataContext as ViewModels.MainViewModel;
-                if (mainVm != null && mainVm.IsLoggedIn) mainVm.RefreshAccountInfo(forceAccount: true);
+                if (mainVm != null && mainVm.IsLoggedIn) mainVm.RefreshAccountInfo(true);
 
                 // 取回签名地址后立即以该地址开始下载
                 await StartFastTransferAsync();
