@@ -571,8 +571,8 @@ public class ApiService : IDisposable
             // extension, and anything not png/gif/bmp is labelled image/jpeg.
             if (opt is { } o)
             {
-                bytes = o.Bytes;
-                fileName = o.FileName;
+                bytes = o.Data;
+                fileName = o.EntryName;
                 mime = "image/jpeg";
             }
             else
