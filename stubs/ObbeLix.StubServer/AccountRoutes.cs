@@ -75,11 +75,7 @@ public sealed partial class Backend
             var password = Str(b, "password");
             if (name.Length == 0 || password.Length == 0) return Fail("username and password required");
             // The optional transfer fields are kept as the JSON string PlayerInfo.profile carries.
-            var profile = JsonSerializer.Serialize(new
-            {
-                reg_real_name = Str(b, "real_name"), reg_question1 = Str(b, "q1"), reg_answer1 = Str(b, "a1"),
-                reg_question2 = Str(b, "q2"), reg_answer2 = Str(b, "a2"), reg_birth_date = Str(b, "birth"),
-            });
+            var profile = JsonSerializer.Serialize(new[] { "real_name", "q1", "a1", "q2", "a2", "birth" }.ToDictionary(k => k, k => Str(b, k)));
             IResult res;
             lock (_lock)
             {
