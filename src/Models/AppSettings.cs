@@ -3,7 +3,8 @@ using System.Text.Json.Serialization;
 
 namespace ObbeLix.Client.Models;
 
-public enum CloseAction { MinimizeToTray, Exit }
+// Ask：关闭时弹 CloseConfirmDialog，勾选「记住我的选择」后改存为前两项之一
+public enum CloseAction { MinimizeToTray, Exit, Ask }
 
 // 本地设置，由 SettingsHelper 以 JSON 存在 LocalApplicationData\DORROLIX\settings.json
 public class AppSettings
@@ -21,7 +22,7 @@ public class AppSettings
     // 只有 2 算联网，其余都是离线
     public int OfflineModeOption { get; set; } = 2;
     public int ThemeIndex { get; set; }
-    public CloseAction CloseAction { get; set; }
+    public CloseAction CloseAction { get; set; } = CloseAction.Ask;
     public string? SkippedUpdateVersion { get; set; }
     public string? HardwareId { get; set; }
     public string? ShareCode { get; set; }
