@@ -642,7 +642,7 @@ namespace ObbeLix.Client.Views
             if (path.StartsWith("http", StringComparison.OrdinalIgnoreCase)) return path;
             if (path.StartsWith("/"))
             {
-                var baseUrl = string.IsNullOrWhiteSpace(_api.BaseUrl) ? "http://203.0.113.10:9000" : _api.BaseUrl;
+                var baseUrl = string.IsNullOrWhiteSpace(_api.BaseUrl) ? SettingsHelper.Current.RelayServerUrl : _api.BaseUrl;
                 return baseUrl.TrimEnd('/') + path;
             }
             // A local path that does not exist returns null, so the caller skips it.
@@ -656,7 +656,7 @@ namespace ObbeLix.Client.Views
             if (raw.StartsWith("http", StringComparison.OrdinalIgnoreCase)) return raw;
             if (raw.StartsWith("/"))
             {
-                var baseUrl = string.IsNullOrWhiteSpace(_api.BaseUrl) ? "http://203.0.113.10:9000" : _api.BaseUrl;
+                var baseUrl = string.IsNullOrWhiteSpace(_api.BaseUrl) ? SettingsHelper.Current.RelayServerUrl : _api.BaseUrl;
                 return baseUrl.TrimEnd('/') + raw;
             }
             // Unlike ResolveImageUri, local paths are not accepted here; only URLs or
