@@ -40,10 +40,12 @@ namespace ObbeLix.Client
             await CheckUpdateSilentlyAsync(vm);
         }
 
-        /// <summary>启动期静默检查更新：有新版本时弹出 UpdatePromptDialog，出错不打扰用户。</summary>
+        /// <summary>启动期静默检查更新：有新版本时弹出 UpdatePromptDialog，出错不打扰用户；同时取工具下载地址。</summary>
         private static async Task CheckUpdateSilentlyAsync(MainViewModel vm)
         {
             if (!AccountRoles.OnlineEnabled()) return;
+            // 分享码文案里附带的工具下载地址。
+            _ = vm.FetchToolDownloadUrlAsync();
             try
             {
                 var (version, url) = await vm.Api.GetUpdateInfo();
