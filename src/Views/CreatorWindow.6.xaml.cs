@@ -461,7 +461,7 @@ namespace ObbeLix.Client.Views
             }
         }
 
-        private async Task RunStep(int step, Func<Task<bool>> action, string failHint)
+        private async Task RunStep(int step, Func<Task<bool>> action, string failHint = "")
         {
             StepIcon(step).Text = "🔄"; StepIcon(step).Foreground = B("StatusGold");
             bool ok;
