@@ -116,7 +116,10 @@ public static class ServerController
         {
             if (string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder)) return "";
             var queue = new Queue<(string Dir, int Depth)>();
-            queue.Enqueue((Path.GetFullPath(folder).TrimEnd('\\', '/'), 0));
+            var start = Path.GetFullPath(folder);
+            // 盘符根（D:\）保留结尾分隔符，否则会变成相对路径 "D:"。
+            if (start.Length > (Path.GetPathRoot(start) ?? "").Length) start = start.TrimEnd('\\', '/');
+            queue.Enqueue((start, 0));
             while (queue.Count > 0)
             {
                 var (dir, depth) = queue.Dequeue();
@@ -436,14 +439,13 @@ public static class ServerController
         catch { return false; }
     }
 
-    /// <summary>进程 exe 所在的版本根：组件目录的上一级（启动器在根下时即其目录）。</summary>
+    /// <summary>进程 exe 所在的版本根：组件目录的上一级（启动器在根下时即其目录）；不像服务端时 ""（同名的其它程序）。</summary>
     private static string RootOfExe(string exePath)
     {
         var dir = Path.GetDirectoryName(exePath) ?? "";
         var parent = Path.GetDirectoryName(dir) ?? "";
         if (parent != "" && (IsVersionRootDir(parent) || Defs.Any(d => Directory.Exists(Path.Combine(parent, d.Dir))))) return parent;
-        if (IsVersionRootDir(dir)) return dir;
-        return parent != "" ? parent : dir;
+        return IsVersionRootDir(dir) ? dir : "";
     }
 
     public static List<string> FindRunningServerRoots()
@@ -477,7 +479,8 @@ public static class ServerController
         return names.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
     }
 
-    public static bool IsEngineRunning() => RunningKnownProcesses().Count > 0;
+    /// <summary>本机是否有任一服务端在运行。</summary>
+    public static bool IsEngineRunning() => FindRunningServerRoots().Count > 0;
 
     /// <summary>该目录下是否有服务端进程（网关、引擎或启动器）在运行。</summary>
     public static bool IsEngineRunningUnder(string? root)
@@ -964,7 +967,9 @@ public static class ServerController
                 if (Path.GetFileName(dir).Equals("bin", StringComparison.OrdinalIgnoreCase))
                     found = new[] { "mysqld.exe", "mysqld-nt.exe" }.Select(n => Path.Combine(dir, n)).FirstOrDefault(File.Exists);
                 if (depth >= 4) continue;
-                foreach (var sub in Directory.GetDirectories(dir))
+                string[] subs;
+                try { subs = Directory.GetDirectories(dir); } catch { continue; }
+                foreach (var sub in subs)
                 {
                     // 数据目录文件多，跳过
                     if (Path.GetFileName(sub).Equals("data", StringComparison.OrdinalIgnoreCase)) continue;
