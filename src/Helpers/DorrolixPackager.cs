@@ -40,6 +40,10 @@ namespace ObbeLix.Client.Helpers
             return Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
         }
 
+        // 制作向导用：把版本根打包到 outputPath（部署根即版本根）。
+        public static string Pack(string root, string engine, string outputPath, string? metaJson, IEnumerable<(string Name, byte[] Data)>? images)
+            => PackToGgmz(root, Path.GetDirectoryName(Path.GetFullPath(outputPath))!, Path.GetFileName(outputPath), root, engine: engine, metaJson: metaJson, images: images);
+
         // 把 sourceDir 打包为 zip（附 dorrolix.config 与 .dorrolix 元信息），再加密为 ggmz，返回 ggmz 路径。
         public static string PackToGgmz(string sourceDir, string outputDir, string fileName, string deployRoot, string? launcherExe = null, string? launcherFile = null, string? patchDir = null, string? engine = null, string? clientDir = null, string? clientVersion = null, string? metaJson = null, IEnumerable<(string Name, byte[] Data)>? images = null, Action<int, int>? onProgress = null, Action<long, long>? onEncryptProgress = null)
         {

@@ -80,7 +80,6 @@ public partial class ProblemReportWindow : Window
             // indeterminate.
             ggmz = await Task.Run(() => DorrolixPackager.PackToGgmz(
                 dir, tempDir, name, dir,
-                include: null, excludeDirs: null, onlyFiles: null,
                 engine: _engine,
                 onProgress: (done, total) => Dispatcher.Invoke(() =>
                 {
