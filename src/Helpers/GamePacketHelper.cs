@@ -442,7 +442,7 @@ namespace ObbeLix.Client.Helpers
         /// Every 4 characters give 3 bytes. A tail of 2 or 3 characters gives 1 or 2 bytes, and a
         /// single leftover character is dropped. Example: 16 characters give 12 bytes, 18 give 13.
         /// </summary>
-        private static byte[] DecodeBuf(byte[] data)
+        internal static byte[] DecodeBuf(byte[] data)
         {
             int chunks = data.Length / 4;
             int remainder = data.Length % 4;
@@ -485,7 +485,7 @@ namespace ObbeLix.Client.Helpers
         /// Produces 4 characters per 3 bytes. A 1-byte tail gives 2 characters and a 2-byte tail
         /// gives 3, so 13 bytes encode to 18 characters.
         /// </summary>
-        private static string Encode(byte[] data)
+        internal static string Encode(byte[] data)
         {
             if (data == null || data.Length == 0) return "";
             int length = data.Length;
