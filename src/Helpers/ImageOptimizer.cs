@@ -12,6 +12,12 @@ namespace ObbeLix.Client.Helpers
 
         public static (byte[] Data, string EntryName)? TryOptimize(string path)
         {
+            // 非 Windows 上没有 WPF 图像库：加载失败发生在进入方法体之前，在这里兜住
+            try { return Optimize(path); } catch { return null; }
+        }
+
+        private static (byte[] Data, string EntryName)? Optimize(string path)
+        {
             try
             {
                 if (!File.Exists(path)) return null;

@@ -535,7 +535,7 @@ public class ApiService : IDisposable
     /// <summary>删除草稿</summary>
     public async Task<bool> DeleteDraft(string id)
     {
-        var resp = await DeletePublic<object>("/api/v1/pages/draft/" + Uri.EscapeDataString(id));
+        var resp = await Delete<object>("/api/v1/pages/draft/" + Uri.EscapeDataString(id));
         return resp?.Success ?? false;
     }
 
