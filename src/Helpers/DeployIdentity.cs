@@ -33,7 +33,7 @@ static class DeployIdentity
     {
         if (string.IsNullOrWhiteSpace(path)) return "";
         var n = Path.GetFileNameWithoutExtension(path);
-        if (n.StartsWith("DORROLIX_", StringComparison.OrdinalIgnoreCase)) n = n[4..];
+        if (n.StartsWith("DORROLIX_", StringComparison.OrdinalIgnoreCase)) n = n["DORROLIX_".Length..];
         return n;
     }
 
