@@ -1,0 +1,123 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using ObbeLix.Client.Helpers;
+using ObbeLix.Client.Helpers.AftProtocol;
+
+namespace ObbeLix.Client.Tests;
+
+public class AftProtocolTests
+{
+    public AftProtocolTests() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+
+    /// <summary>A fake LoginGate on a loopback port serving one connection.</summary>
+    private static (int Port, Task<T> Served) Gate<T>(Func<NetworkStream, Task<T>> serve)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        async Task<T> Run()
+        {
+            try { using var c = await listener.AcceptTcpClientAsync(); return await serve(c.GetStream()); }
+            finally { listener.Stop(); }
+        }
+        return (((IPEndPoint)listener.LocalEndpoint).Port, Run());
+    }
+
+    /// <summary>Text up to the next '!' (not included).</summary>
+    private static async Task<string> ReadFrame(NetworkStream s)
+    {
+        var sb = new StringBuilder();
+        var b = new byte[1];
+        while (await s.ReadAsync(b) == 1 && b[0] != '!') sb.Append((char)b[0]);
+        return sb.ToString();
+    }
+
+    /// <summary>CFB decryption as the gate does it: P_i = C_i ^ E(C_{i-1}), with encryption only.</summary>
+    private static string CfbDecrypt(IBlockCipher cipher, string key, string base64)
+    {
+        cipher.SetKey(Encoding.ASCII.GetBytes(key));
+        var data = Convert.FromBase64String(base64);
+        var feedback = new byte[cipher.BlockSize];
+        var stream = new byte[cipher.BlockSize];
+        for (int pos = 0; pos < data.Length; pos += cipher.BlockSize)
+        {
+            cipher.EncryptBlock(feedback, stream);
+            int n = Math.Min(cipher.BlockSize, data.Length - pos);
+            data.AsSpan(pos, n).CopyTo(feedback);
+            for (int i = 0; i < n; i++) data[pos + i] ^= stream[i];
+        }
+        return Encoding.ASCII.GetString(data);
+    }
+
+    private static byte[] Reply(int recog, ushort ident) => Encoding.ASCII.GetBytes("#" + new AftDefaultMessage(recog, ident).Encode() + "!");
+
+    [Theory]
+    [InlineData(504, AftOutcome.Success)]
+    [InlineData(505, AftOutcome.Fail)]
+    [InlineData(0, AftOutcome.Timeout)]   // the gate stays silent
+    [InlineData(-1, AftOutcome.Closed)]   // the gate hangs up
+    public async Task RegisterAgainstFakeLoginGate(int reply, AftOutcome expected)
+    {
+        var (port, served) = Gate(async s =>
+        {
+            var hello = await ReadFrame(s);
+            var sessionKey = CfbDecrypt(new GostBlockCipher(), AftCrypto.HandshakeKey, hello[2..]);
+            var frame = await ReadFrame(s);
+            var plain = CfbDecrypt(new MarsBlockCipher(), sessionKey, frame[2..]);
+            if (reply > 0) await s.WriteAsync(Reply(0, (ushort)reply));
+            if (reply >= 0) while (await s.ReadAsync(new byte[256]) > 0) { }
+            return (hello, frame, plain);
+        });
+
+        var client = new AftProtocolClient("127.0.0.1", port) { TimeoutMs = 400, RetryDelayMs = 50 };
+        await client.ConnectAsync();
+        var result = await client.RegisterAsync(new AftRegisterInfo("tester", "secret", "名字", "q", "a", "2000-01-01"));
+        await client.DisposeAsync();
+        var (hello, frame, plain) = await served;
+
+        Assert.Equal(expected, result.Outcome);
+        Assert.StartsWith("$$", hello);
+        Assert.StartsWith("#1", frame);
+        Assert.Equal(2002, AftDefaultMessage.Decode(plain[..16]).Ident);
+        var entry = AftSixBit.Decode(plain.Substring(16, 215));   // the 161-byte user entry
+        Assert.Equal("tester", Encoding.ASCII.GetString(entry, 1, entry[0]));
+    }
+
+    [Fact]
+    public void SixBitRoundTripAvoidsFrameCharsAndShortInputDecodesToDefault()
+    {
+        var message = new AftDefaultMessage(-2, 505, 1, 2, 3);
+        var text = message.Encode();
+        Assert.Equal(16, text.Length);
+        Assert.Equal(message, AftDefaultMessage.Decode(text));
+
+        var all = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
+        var encoded = AftSixBit.Encode(all);
+        Assert.DoesNotContain(encoded, c => c is '#' or '!' or '+');
+        Assert.Equal(all, AftSixBit.Decode(encoded));
+        Assert.Equal("账号\t密码", AftSixBit.DecodeString(AftSixBit.EncodeString("账号\t密码")));
+
+        Assert.Equal(default, AftDefaultMessage.Decode("abc"));
+        Assert.Empty(AftSixBit.Decode("x"));
+    }
+
+    [Theory]
+    [InlineData(504, "SUCCESS")]
+    [InlineData(505, "FAIL(-2)")]
+    public async Task GamePacketRegisterAgainstFakeLoginGate(int reply, string expected)
+    {
+        var (port, served) = Gate(async s =>
+        {
+            var frame = await ReadFrame(s);
+            await s.WriteAsync(Reply(-2, (ushort)reply));
+            return frame;
+        });
+
+        var result = await GamePacketHelper.SendRegisterPacket("tester", "secret", "名字", "q", "a", "q2", "a2",
+            "2000-01-01", "127.0.0.1", port);
+        var frame = await served;
+
+        Assert.Equal(expected, result);
+        Assert.Equal(2002, BitConverter.ToUInt16(AftSixBit.Decode(frame.Substring(2, 16)), 4));
+    }
+}
