@@ -101,6 +101,25 @@ public class AftProtocolTests
         Assert.Empty(AftSixBit.Decode("x"));
     }
 
+    [Fact]
+    public void GostEngineWithExpandedTableMatchesThePublishedCipher()
+    {
+        var key = Enumerable.Range(1, 32).Select(i => (byte)(i * 7)).ToArray();
+        var block = "AFT-GOST"u8.ToArray();
+        var ours = new GostBlockCipher();
+        ours.SetKey(key);
+        var actual = new byte[8];
+        ours.EncryptBlock(block, actual);
+
+        var reference = new Org.BouncyCastle.Crypto.Engines.Gost28147Engine();
+        reference.Init(true, new Org.BouncyCastle.Crypto.Parameters.ParametersWithSBox(
+            new Org.BouncyCastle.Crypto.Parameters.KeyParameter(key),
+            Org.BouncyCastle.Crypto.Engines.Gost28147Engine.GetSBox("Default")));
+        var expected = new byte[8];
+        reference.ProcessBlock(block, 0, expected, 0);
+        Assert.Equal(expected, actual);
+    }
+
     [Theory]
     [InlineData(504, "SUCCESS")]
     [InlineData(505, "FAIL(-2)")]
