@@ -9,7 +9,6 @@ using ObbeLix.Client.Paradox;
 namespace ObbeLix.Client.Tests;
 
 /// <summary>Version checks, standardising, the A3DB conversion, the admin file and Pack, on made-up version folders.</summary>
-[Collection("CategoryCatalog")]
 public class VersionToolsTests
 {
     public VersionToolsTests() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
