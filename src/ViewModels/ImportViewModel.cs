@@ -273,11 +273,11 @@ namespace ObbeLix.Client.ViewModels
             {
                 // A segment counts as a year only with four digits in 2020–2030, followed by a
                 // two-digit month 1–12. Example: "x/2023/05/pack.zip" yields 2023\05\pack.zip
-                // under the fixed share root; "x/2023/5/pack.zip" does not match.
+                // under the share root setting; "x/2023/5/pack.zip" does not match.
                 if (parts[i].Length == 4 && int.TryParse(parts[i], out var year) && year >= 2020 && year <= 2030
                     && parts[i + 1].Length == 2 && int.TryParse(parts[i + 1], out var month) && month >= 1 && month <= 12)
                 {
-                    return $@"\\192.168.50.14\welrinia_com\web\gm\files\{parts[i]}\{parts[i + 1]}\{parts[i + 2]}";
+                    return $@"{SettingsHelper.Current.ImportShareRoot.TrimEnd('\\')}\{parts[i]}\{parts[i + 1]}\{parts[i + 2]}";
                 }
             }
             return null;
