@@ -37,12 +37,12 @@ internal static class VersionValidator
         public string Summary { get; set; } = "";
     }
 
-    /// <summary>识别版本的引擎：返回引擎下拉框里的名字，认不出或未收录时为「其他」。</summary>
+    /// <summary>识别版本的引擎：返回引擎下拉框里的名字，认不出或未收录时为 ""（调用方归为「其他」且不锁定下拉框）。</summary>
     public static string IdentifyEngine(string versionRoot)
     {
         var root = ServerController.FindServerRoot(versionRoot);
         var name = CategoryCatalog.Normalize(EngineIdentifier.IdentifyFromDir(root != "" ? root : versionRoot));
-        return name != "" && CategoryCatalog.IsKnown(name) ? name : "其他";
+        return name != "" && CategoryCatalog.IsKnown(name) ? name : "";
     }
 
     public static Result Validate(string dir, Action<string>? log = null)

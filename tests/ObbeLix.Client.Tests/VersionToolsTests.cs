@@ -49,14 +49,15 @@ public class VersionToolsTests
     }
 
     [Fact]
-    public void IdentifyEngineNamesKnownEngineElseOther()
+    public void IdentifyEngineNamesKnownEngineElseBlank()
     {
         CategoryCatalog.Load("""{ "engines": [ { "name": "AFT3", "engine_key": "AFT3", "pack_key": "aft3", "exe_names": [ "A.F.T.Engine" ] } ], "styles": [] }""");
         using var d = new TestDir();
         MakeVersion(d, "srv");
         d.File(@"other\Mir200\Unknown.exe");
         Assert.Equal("AFT3", VersionValidator.IdentifyEngine(P(d.Path, "srv")));
-        Assert.Equal("其他", VersionValidator.IdentifyEngine(P(d.Path, "other")));
+        // 「其他」也是下拉框里的一项：认不出时必须给 ""，否则向导会把「其他」当成识别结果锁定。
+        Assert.Equal("", VersionValidator.IdentifyEngine(P(d.Path, "other")));
     }
 
     [Fact]
