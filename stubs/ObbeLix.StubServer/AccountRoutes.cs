@@ -79,7 +79,8 @@ public sealed partial class Backend
             IResult res;
             lock (_lock)
             {
-                if (_users.ContainsKey(name)) res = Fail("username already exists");
+                // The client gives its admin tools to this name (AccountRoles); the stand-in has no admin account.
+                if (_users.ContainsKey(name) || name.Equals("admin_user", StringComparison.OrdinalIgnoreCase)) res = Fail("username already exists");
                 else
                 {
                     var salt = Convert.ToHexString(RandomNumberGenerator.GetBytes(8));

@@ -90,11 +90,13 @@ public sealed partial class Backend
             {
                 var p = _packs.FirstOrDefault(x => x.Id == id);
                 if (p == null) return Fail("engine pack not found", 404);
-                var owned = p.Uploader == u.Name || u.Packs.Contains(id);
-                var cost = owned ? 0 : EnginePackPrice;
-                if (mode == "quote") return Ok(new { owned, price = EnginePackPrice, cost, balance = u.Balance });
+                // owned = the uploader's own pack; a price of 0 tells the client it was bought before.
+                var owned = p.Uploader == u.Name;
+                var price = u.Packs.Contains(id) ? 0 : EnginePackPrice;
+                var cost = owned ? 0 : price;
+                if (mode == "quote") return Ok(new { owned, price, cost, balance = u.Balance });
                 if (u.Balance < cost) return Fail("贡献点不足，无法下载", 402);
-                if (!owned)
+                if (cost > 0)
                 {
                     u.Balance -= cost;
                     u.Packs.Add(id);

@@ -40,18 +40,25 @@ public sealed partial class Backend
 
     private string? PageZip(Page p) => ZipPath(Str(p.Fields, "zip_file")) is { } f && File.Exists(f) ? f : null;
 
-    private bool ZipMayBeServed(HttpContext ctx)
+    /// <summary>rest: the request path under /static, as the static file server resolves it.</summary>
+    private bool ZipMayBeServed(HttpContext ctx, string rest)
     {
-        var file = ZipPath(ctx.Request.Path.Value ?? "");
+        var file = Path.TrimEndingDirectorySeparator(Path.GetFullPath(Path.Combine(_staticDir, rest.TrimStart('/', '\\'))));
+        bool Same(string? f) => string.Equals(f, file, StringComparison.OrdinalIgnoreCase);
         lock (_lock)
         {
-            if (!_pages.Values.Any(p => p.Price > 0 && ZipPath(Str(p.Fields, "zip_file")) == file)) return true;
-            return _tickets.TryGetValue(ctx.Request.Query["t"].ToString(), out var t) && t.File == file && t.Expires > DateTime.UtcNow;
+            if (!_pages.Values.Any(p => p.Price > 0 && Same(ZipPath(Str(p.Fields, "zip_file"))))) return true;
+            return _tickets.TryGetValue(ctx.Request.Query["t"].ToString(), out var t) && Same(t.File) && t.Expires > DateTime.UtcNow;
         }
     }
 
-    private bool MayDownload(User u, Page p)
+    private static bool MayHave(User u, Page p)
         => p.Owner == u.Name || u.Pages.Contains(p.Id) || (p.Status == "published" && p.Price <= 0);
+
+    // A pack goes out only to who may have every priced page naming the same file.
+    private bool MayDownload(User u, Page p)
+        => MayHave(u, p) && _pages.Values.All(o => o.Price <= 0 || MayHave(u, o)
+            || !string.Equals(ZipPath(Str(o.Fields, "zip_file")), PageZip(p), StringComparison.OrdinalIgnoreCase));
 
     private string TicketUrl(HttpContext ctx, string file)
     {
@@ -165,7 +172,6 @@ public sealed partial class Backend
             {
                 if (Own(ctx, id, out var fail) is not { } p) return fail;
                 if (Str(p.Fields, "name").Trim().Length == 0) return Fail("name required");
-                if (PageZip(p) == null) return Fail("pack not uploaded");
                 p.Status = "published";
                 p.UpdatedAt = DateTime.UtcNow;
                 return Ok();

@@ -84,7 +84,7 @@ public sealed partial class Backend : IAsyncDisposable
         // Zips of priced pages are handed out only through a download ticket (see PageRoutes).
         app.Use(async (ctx, next) =>
         {
-            if (ctx.Request.Path.StartsWithSegments("/static/zips") && !ZipMayBeServed(ctx))
+            if (ctx.Request.Path.StartsWithSegments("/static", out var rest) && !ZipMayBeServed(ctx, rest.Value ?? ""))
             {
                 await Fail("purchase required", 402).ExecuteAsync(ctx);
                 return;

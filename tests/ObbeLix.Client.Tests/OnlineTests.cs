@@ -99,6 +99,7 @@ public sealed class OnlineTests : IAsyncLifetime
         Assert.Empty(await author.GetDrafts());
         var ggmz = Ggmz("free");
         var (id, _) = await author.SaveDraft(new GamePage { Name = "免费版", Engine = "龙腾", Style = "复古" });
+        Assert.True((await author.SubmitDraft(id!)).ok); // the import tool submits before the pack is uploaded
         var images = await author.UploadDraftImages(id!, new List<string> { _dir.File("shot.png", "png") });
         Assert.Equal("png", await new HttpClient().GetStringAsync(Assert.Single(images)));
         var (zipUrl, zipError) = await author.UploadPageZip(ggmz);
@@ -128,6 +129,9 @@ public sealed class OnlineTests : IAsyncLifetime
         Assert.False((await buyer.BuyPage(paidId!)).success);
         Assert.Null(await buyer.GetSlowDownloadUrl(paidId!));
         Assert.Equal(HttpStatusCode.PaymentRequired, (await http.GetAsync(page.ZipFile)).StatusCode);
+        Assert.Equal(HttpStatusCode.PaymentRequired, (await http.GetAsync(page.ZipFile.Replace("/static/", "/Static//"))).StatusCode);
+        var (copyId, _) = await buyer.SaveDraft(new GamePage { Name = "搬运", ZipFile = page.ZipFile });
+        Assert.Null(await buyer.GetSlowDownloadUrl(copyId!));
         _server.Credit("buyer", 29);
         Assert.Equal((true, 29L, (string?)null), await buyer.BuyPage(paidId!));
         Assert.NotNull(await buyer.GetSlowDownloadUrl(paidId!));
@@ -154,7 +158,8 @@ public sealed class OnlineTests : IAsyncLifetime
         _server.Credit("user", 100);
         Assert.Equal((true, (string?)null, 100L), await user.DownloadEnginePack(item.Id, dest));
         Assert.Equal(await File.ReadAllBytesAsync(pack), await File.ReadAllBytesAsync(dest));
-        Assert.True((await user.QuoteEnginePackDownload(item.Id)).owned);
+        quote = await user.QuoteEnginePackDownload(item.Id);
+        Assert.Equal((0L, false, true), (quote.cost, quote.owned, quote.price0));
 
         // The standard files of the engine come from its pack: a folder holding the same exe matches.
         await WithSettings(async () =>
