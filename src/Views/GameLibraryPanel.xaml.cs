@@ -714,7 +714,7 @@ public partial class GameLibraryPanel : UserControl
         // ④ 无任何标识时退化为文件名(去掉 "DORROLIX_" 前缀)
         var name = Path.GetFileNameWithoutExtension(packPath);
         // For example, "DORROLIX_Foo.ggmz" becomes "Foo".
-        if (name.StartsWith("DORROLIX_", StringComparison.OrdinalIgnoreCase)) name = name[4..];
+        if (name.StartsWith("DORROLIX_", StringComparison.OrdinalIgnoreCase)) name = name["DORROLIX_".Length..];
         return DorrolixPackager.SanitizeFileName(name);
     }
 

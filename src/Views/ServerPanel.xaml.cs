@@ -272,7 +272,7 @@ public partial class ServerPanel : UserControl
         var packId = PackDeployId(packPath);
         if (!string.IsNullOrWhiteSpace(packId)) return packId;
         var fileBase = Path.GetFileNameWithoutExtension(packPath);
-        if (fileBase.StartsWith("DORROLIX_", StringComparison.OrdinalIgnoreCase)) fileBase = fileBase[4..];
+        if (fileBase.StartsWith("DORROLIX_", StringComparison.OrdinalIgnoreCase)) fileBase = fileBase["DORROLIX_".Length..];
         return DorrolixPackager.SanitizeFileName(fileBase);
     }
 
@@ -337,7 +337,7 @@ public partial class ServerPanel : UserControl
                 var folderName = Path.GetFileName(dir);
                 // The PageId is derived from the folder name. Folder entries take their remaining
                 // fields from a settings record whose PageId matches exactly.
-                var pageId = folderName.StartsWith("DORROLIX_") ? folderName[4..] : folderName;
+                var pageId = folderName.StartsWith("DORROLIX_") ? folderName["DORROLIX_".Length..] : folderName;
                 if (hidden.Contains(pageId, StringComparer.OrdinalIgnoreCase)) continue;
                 var rec = settings.DeployedVersions?.FirstOrDefault(v => v.PageId == pageId);
                 bool hasLocalPack = File.Exists(Path.Combine(DorrolixPackager.NewPackDir, "DORROLIX_" + pageId + ".ggmz"));
@@ -407,7 +407,7 @@ public partial class ServerPanel : UserControl
                 foreach (var zip in Directory.GetFiles(downDir, "*.ggmz", SearchOption.TopDirectoryOnly))
                 {
                     var fileBase = Path.GetFileNameWithoutExtension(zip);
-                    var id = fileBase.StartsWith("DORROLIX_", StringComparison.OrdinalIgnoreCase) ? fileBase[4..] : fileBase;
+                    var id = fileBase.StartsWith("DORROLIX_", StringComparison.OrdinalIgnoreCase) ? fileBase["DORROLIX_".Length..] : fileBase;
                     if (hidden.Contains(id, StringComparer.OrdinalIgnoreCase)) continue;
                     // A downloaded pack is skipped when an entry already covers it by ID or by zip
                     // path.
