@@ -81,7 +81,7 @@ public class AppSettings
     public string? ImportResourceRoot { get; set; }
     // 旧站按年/月存放服务端的共享目录（本机共享）
     public string ImportShareRoot { get; set; } = @"\\127.0.0.1\welrinia_com\web\gm\files";
-    public string ImportLocalWorkDir { get; set; } = "";
+    public string ImportLocalWorkDir { get; set; } = @"C:\DORROLIX_Import";
     public List<string>? ImportedVersionIds { get; set; }
     public List<ImportedVersionRecord>? ImportedVersionRecords { get; set; }
     public List<string>? BlockedVersionIds { get; set; }
