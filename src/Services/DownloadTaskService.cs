@@ -106,11 +106,11 @@ public static class DownloadTaskService
         lock (Sync) Tasks.Remove(task);
     }
 
-    /// <summary>去掉已完成但文件已不在的任务。</summary>
+    /// <summary>去掉已完成但文件已不在的任务（改名失败时完成的文件仍是 .part）。</summary>
     public static void PurgeCompletedWithoutFile()
     {
         lock (Sync)
-            foreach (var task in Tasks.Where(t => t.Status == "已完成" && !File.Exists(t.FinalPath)).ToList())
+            foreach (var task in Tasks.Where(t => t.Status == "已完成" && !File.Exists(t.FinalPath) && !File.Exists(t.PartPath)).ToList())
                 Tasks.Remove(task);
     }
 

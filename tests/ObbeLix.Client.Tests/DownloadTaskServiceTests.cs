@@ -36,10 +36,16 @@ public class DownloadTaskServiceTests
         var kept = DownloadTaskService.GetOrAdd("purge-kept", "v2");
         kept.Status = "已完成";
         kept.FinalPath = dir.File("kept.ggmz", "x");
+        // Finished but not renamed (target busy): the whole file is still the .part.
+        var unrenamed = DownloadTaskService.GetOrAdd("purge-part", "v3");
+        unrenamed.Status = "已完成";
+        unrenamed.PartPath = dir.File("part.ggmz.part", "x");
 
         DownloadTaskService.PurgeCompletedWithoutFile();
         Assert.DoesNotContain(gone, DownloadTaskService.Tasks);
         Assert.Contains(kept, DownloadTaskService.Tasks);
+        Assert.Contains(unrenamed, DownloadTaskService.Tasks);
         DownloadTaskService.Tasks.Remove(kept);
+        DownloadTaskService.Tasks.Remove(unrenamed);
     }
 }
