@@ -89,7 +89,7 @@ internal static class AdminFileGenerator
             if (!info.AdminAccounts.Contains(name)) info.AdminAccounts.Add(name);
         }
 
-        var commands = ReadCommandSection(Path.Combine(engineDir, "Command.ini"));
+        var commands = DbcHelper.ReadIniSection(Path.Combine(engineDir, "Command.ini"), "Command");
         foreach (var (label, key) in CommandKeys)
             info.Commands.Add((label, commands.TryGetValue(key, out var v) && v.Length > 0 ? "@" + v.TrimStart('@') : NotSet));
 
@@ -114,22 +114,6 @@ internal static class AdminFileGenerator
         sb.AppendLine("GM 命令（游戏内输入）：");
         foreach (var (label, value) in info.Commands) sb.AppendLine($"  {label}：{value}");
         return sb.ToString();
-    }
-
-    /// <summary>Command.ini 的 [Command] 节（键不区分大小写）；文件缺失返回空表。</summary>
-    private static Dictionary<string, string> ReadCommandSection(string path)
-    {
-        var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        bool inSection = false;
-        foreach (var raw in ReadLines(path))
-        {
-            var line = raw.Trim();
-            if (line.Length == 0 || line[0] == ';') continue;
-            if (line[0] == '[') { inSection = line.Equals("[Command]", StringComparison.OrdinalIgnoreCase); continue; }
-            var eq = line.IndexOf('=');
-            if (inSection && eq > 0) map[line[..eq].Trim()] = line[(eq + 1)..].Trim();
-        }
-        return map;
     }
 
     /// <summary>服务端文本按 GBK 读（带 BOM 的 UTF-8 自动识别）；读不到返回空。</summary>

@@ -611,7 +611,7 @@ static class DbcHelper
     }
 
     /// <summary>读取 INI 指定 [section] 的键值对（不区分大小写，忽略注释）。</summary>
-    static Dictionary<string, string> ReadIniSection(string path, string section)
+    internal static Dictionary<string, string> ReadIniSection(string path, string section)
     {
         var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         try

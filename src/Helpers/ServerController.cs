@@ -84,7 +84,7 @@ public static class ServerController
     };
 
     /// <summary>版本根下的启动器/控制台，只列出不参与启停。</summary>
-    private static readonly string[] ToolExes = { "GameCenter.exe", "启动器.exe", "游戏启动器.exe", "启动服务端.exe", "StartServer.exe", "Startup.exe" };
+    internal static readonly string[] ToolExes = { "GameCenter.exe", "启动器.exe", "游戏启动器.exe", "启动服务端.exe", "StartServer.exe", "Startup.exe" };
 
     /// <summary>已知的服务端进程名（不含 .exe）。</summary>
     private static readonly HashSet<string> KnownProcessNames = new(
@@ -905,7 +905,7 @@ public static class ServerController
         finally { if (tmp != null) try { File.Delete(tmp); } catch { } }
     }
 
-    private static string Md5Of(string path)
+    internal static string Md5Of(string path)
     {
         try
         {

@@ -1,5 +1,4 @@
 using System.IO;
-using System.Security.Cryptography;
 
 namespace ObbeLix.Client.Helpers;
 
@@ -117,18 +116,12 @@ internal static class VersionStandardizer
         {
             try
             {
-                if (File.Exists(file) && Md5(file) == Md5(copy)) { File.Delete(copy); continue; }
+                if (File.Exists(file) && ServerController.Md5Of(file) == ServerController.Md5Of(copy)) { File.Delete(copy); continue; }
                 var kept = copy;
                 if (!File.Exists(file + ".ggmbak")) File.Move(copy, kept = file + ".ggmbak");
                 log?.Invoke($"已替换数据库 {Path.GetFileName(file)}（原文件备份为 {Path.GetFileName(kept)}）");
             }
             catch { }
         }
-    }
-
-    private static string Md5(string path)
-    {
-        using var fs = File.OpenRead(path);
-        return Convert.ToHexString(MD5.HashData(fs));
     }
 }

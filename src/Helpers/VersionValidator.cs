@@ -12,7 +12,6 @@ internal static class VersionValidator
     public static IReadOnlyList<string> EngineNames => ServerController.EngineNames;
 
     private static readonly string[] Gates = { "LoginGate", "SelGate", "RunGate", "DBServer" };
-    private static readonly string[] LaunchExes = { "GameCenter.exe", "启动器.exe", "游戏启动器.exe", "启动服务端.exe", "StartServer.exe", "Startup.exe" };
 
     public sealed class Result
     {
@@ -108,7 +107,7 @@ internal static class VersionValidator
         var dirs = new List<string> { dir, root };
         try { dirs.AddRange(Directory.GetDirectories(root)); } catch { }
         foreach (var d in dirs.Distinct())
-            foreach (var name in LaunchExes)
+            foreach (var name in ServerController.ToolExes)
             {
                 var p = Path.Combine(d, name);
                 if (File.Exists(p)) return Path.GetRelativePath(dir, p);
