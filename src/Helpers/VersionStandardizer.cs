@@ -31,10 +31,11 @@ internal static class VersionStandardizer
             if (string.IsNullOrWhiteSpace(root) || !Directory.Exists(root))
                 return new Result { Message = "版本目录不存在" };
 
-            // 1) 停止该版本的引擎与网关（调用方已经停过时跳过）
+            // 1) 停止该版本的引擎、网关与 MySQL（调用方已经停过时跳过）
             if (stopBeforeDownload)
             {
-                var left = await Task.Run(() => ServerController.StopEngineUnderRoot(root, log, 1500));
+                // U2 组件包带 MySQL 运行文件：运行中的 mysqld 会让覆盖失败，一并停止
+                var left = await Task.Run(() => { var l = ServerController.StopEngineUnderRoot(root, log, 1500); MySqlHelper.StopForRoot(root, log); return l; });
                 if (left.Count > 0)
                     return new Result { Message = "以下进程未能停止，请手动结束后重试：" + string.Join("、", left) };
             }
