@@ -193,6 +193,8 @@ namespace ObbeLix.Client.Views
             EmbeddedServer.ShowPublicIp = false;
             EmbeddedServer.ShowStandardCheck = false;
             EmbeddedServer.CompactMode = true;
+            // 内嵌服务端面板的「提取组件包」从 DataContext 取视图模型。
+            EmbeddedServer.DataContext = vm;
             EmbeddedServer.StateChanged += OnEmbeddedStateChanged;
             Closing += OnWindowClosingCheck;
             Loaded += async (_, _) =>
