@@ -100,24 +100,9 @@ namespace ObbeLix.Client.Helpers
             {
                 try
                 {
-                    string newText = text;
-                    bool changed = false;
-                    if (newText.Contains(oldRoot + "\\"))
-                    {
-                        newText = newText.Replace(oldRoot + "\\", newRoot + "\\");
-                        changed = true;
-                    }
-                    if (newText.Contains(oldRoot + "/"))
-                    {
-                        newText = newText.Replace(oldRoot + "/", newRoot + "/");
-                        changed = true;
-                    }
-                    if (newText.Contains(oldRootTrim))
-                    {
-                        newText = newText.Replace(oldRootTrim, newRoot);
-                        changed = true;
-                    }
-                    if (changed) File.WriteAllText(path, newText, enc);
+                    // 一次替换：新根以旧根开头（如 X_2）时不会再被替换第二遍
+                    string newText = text.Replace(oldRootTrim, newRoot);
+                    if (newText != text) File.WriteAllText(path, newText, enc);
                 }
                 catch { }
             }
