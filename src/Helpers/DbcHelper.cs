@@ -851,7 +851,7 @@ static class DbcHelper
     }
 
     /// <summary>
-    /// 修复数据库路径：自动检测数据目录，先直接写入 DBName；
+    /// 修复数据库路径：自动检测数据目录，先直接写入 DBName（已正确也算就绪）；
     /// 没有可写入的 DBName 时再修复 BDE 别名。
     /// </summary>
     public static bool FixDbPath(string serverDir, Action<string>? log = null)
@@ -859,7 +859,7 @@ static class DbcHelper
         var dirActual = FindDataDir(serverDir);
         if (dirActual == null) return false;
 
-        if (UseDirectDbPath(serverDir, dirActual, log))
+        if (UseDirectDbPath(serverDir, dirActual, log) || IsDbPathCorrect(serverDir, out _))
             return true;
 
         var alias = GetAliasName(serverDir);
