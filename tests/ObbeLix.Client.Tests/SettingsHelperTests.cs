@@ -23,7 +23,7 @@ public class SettingsHelperTests
     [Fact]
     public void SavedChangeComesBackInFreshStateAndBrokenFileGivesDefaults()
     {
-        // The settings file lives at the user's real path: keep its bytes and put them back.
+        // On Windows the settings file is the user's own (TestDataHome moves it only on Linux): keep its bytes and put them back.
         var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DORROLIX", "settings.json");
         var before = File.Exists(file) ? File.ReadAllBytes(file) : null;
         var s = SettingsHelper.Load();

@@ -18,3 +18,18 @@ public sealed class TestDir : IDisposable
         try { Directory.Delete(Path, true); } catch { }
     }
 }
+
+/// <summary>
+/// The app keeps its settings and pack cache under LocalApplicationData (on Linux $XDG_DATA_HOME):
+/// for the whole run that is a temp folder, so no test touches the user's files or another run's.
+/// </summary>
+internal static class TestDataHome
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Init()
+    {
+        var dir = Directory.CreateTempSubdirectory("obbelix-data-").FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { Directory.Delete(dir, true); } catch { } };
+    }
+}
