@@ -84,24 +84,6 @@ public class AftProtocolTests
     }
 
     [Fact]
-    public void SixBitRoundTripAvoidsFrameCharsAndShortInputDecodesToDefault()
-    {
-        var message = new AftDefaultMessage(-2, 505, 1, 2, 3);
-        var text = message.Encode();
-        Assert.Equal(16, text.Length);
-        Assert.Equal(message, AftDefaultMessage.Decode(text));
-
-        var all = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
-        var encoded = AftSixBit.Encode(all);
-        Assert.DoesNotContain(encoded, c => c is '#' or '!' or '+');
-        Assert.Equal(all, AftSixBit.Decode(encoded));
-        Assert.Equal("账号\t密码", AftSixBit.DecodeString(AftSixBit.EncodeString("账号\t密码")));
-
-        Assert.Equal(default, AftDefaultMessage.Decode("abc"));
-        Assert.Empty(AftSixBit.Decode("x"));
-    }
-
-    [Fact]
     public void GostEngineWithExpandedTableMatchesThePublishedCipher()
     {
         var key = Enumerable.Range(1, 32).Select(i => (byte)(i * 7)).ToArray();

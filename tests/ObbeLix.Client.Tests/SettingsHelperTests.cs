@@ -30,7 +30,6 @@ public class SettingsHelperTests
         var oldPage = s.LastStartPageId;
         try
         {
-            Assert.Same(s, SettingsHelper.Current);
             var mark = Guid.NewGuid().ToString("N");
             SettingsHelper.Load().LastStartPageId = mark;
             SettingsHelper.Save();

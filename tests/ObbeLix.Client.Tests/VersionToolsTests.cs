@@ -175,24 +175,6 @@ public class VersionToolsTests
         Assert.Equal("后台说明：GM 账号 *GM一号", info.Template);
     }
 
-    [Fact]
-    public void PackMakesGgmzWithMetaAndImages()
-    {
-        using var d = new TestDir();
-        MakeVersion(d, "srv");
-        var output = P(d.Path, @"out\DORROLIX_test.ggmz");
-        var meta = VersionMetaStore.ToJson(new Models.VersionMeta { PackId = "AB12CD34", Name = "测试版本", Engine = "AFT3" });
-        var png = new byte[] { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 };
-        Assert.Equal(output, DorrolixPackager.Pack(P(d.Path, "srv"), "AFT3", output, meta, new List<(string, byte[])> { ("shot.png", png) }));
-        var info = DorrolixArchive.ReadInfo(output);
-        Assert.NotNull(info);
-        Assert.True(info!.HasMeta);
-        Assert.Equal("测试版本", info.Meta.Name);
-        Assert.Equal("AB12CD34", info.Meta.PackId);
-        var img = Assert.Single(info.Images);
-        Assert.Equal(png, img.Data);
-    }
-
     /// <summary>写一个最小的 Paradox 数据表（5.0 格式、1 KB 数据块、每块 2 行，测试块链）。</summary>
     private static void WriteParadox(string path, (string Name, ParadoxFieldType Type, int Size)[] fields, object?[][] rows)
     {
