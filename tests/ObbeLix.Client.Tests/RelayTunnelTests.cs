@@ -1,8 +1,11 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using ObbeLix.Client.Helpers.AftProtocol;
+using ObbeLix.Client.Models;
 using ObbeLix.Client.Services;
+using ObbeLix.StubServer;
 
 namespace ObbeLix.Client.Tests;
 
@@ -71,5 +74,32 @@ public class RelayTunnelTests
         Assert.False(tunnel.IsRunning);
         Assert.All(local, p => Assert.True(PortFree(p)));
         foreach (var u in upstreams) u.Stop();
+    }
+
+    /// <summary>The host side runs data/frpc (the stand-in the build puts there) with create-game's configuration.</summary>
+    [Fact]
+    public async Task TunnelHostRunsFrpcToTheGatePortsAndStops()
+    {
+        using var dir = new TestDir();
+        await using var server = await Backend.StartAsync(Path.Combine(dir.Path, "server"));
+        var api = new ApiService(server.BaseUrl);
+        var code = (await api.RegisterShareCode("HW-HOST"))!.ShareCode;
+        var (game, _) = await api.CreateGameAsync(new CreateGameRequest { HWID = "HW-HOST", ShareCode = code, PortCount = 3, GameName = "热血" });
+        var gates = new[] { 7000, 7100, 7200 }.Select(p => { var l = new TcpListener(IPAddress.Loopback, p); l.Start(); return l; }).ToArray();
+
+        var tunnel = new TunnelService(server.BaseUrl, true);
+        await tunnel.StartHostAsync(game!.FrpcConfig, game.GameID);
+        Assert.True(await tunnel.WaitForFrpcConnectedAsync(10000));
+        var exe = Path.Combine(AppContext.BaseDirectory, "data", OperatingSystem.IsWindows() ? "frpc.exe" : "frpc");
+        using var frpc = Assert.Single(Process.GetProcessesByName("frpc"), p => p.MainModule?.FileName == exe);
+        var relayPorts = (await new ApiService(server.BaseUrl).GetGameConnectInfoWithError(code, "client", "HW-PLAYER")).data!.RelayPorts;
+        for (int i = 0; i < gates.Length; i++)
+            await AssertCarriesBothWays(relayPorts[i].RemotePort, gates[i]);
+
+        tunnel.Stop();
+        await frpc.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.False(tunnel.IsRunning);
+        Assert.All(relayPorts, p => Assert.True(PortFree(p.RemotePort)));
+        foreach (var g in gates) g.Stop();
     }
 }
