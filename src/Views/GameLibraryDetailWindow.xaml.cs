@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -369,17 +368,13 @@ namespace ObbeLix.Client.Views
             string deployDir = Path.Combine(drive + ":\\DORROLIX", "DORROLIX_" + id);
             try
             {
-                Directory.CreateDirectory(deployDir);
-                await Task.Run(() =>
+                // 解密、解压、接回资源段，再把配置里打包时的根路径改到部署目录
+                var error = await Task.Run(() => DorrolixDeployer.ExtractAndFix(_item.FilePath, deployDir));
+                if (error != null)
                 {
-                    var tempZip = DorrolixCrypto.DecryptDorrolixToTempZip(_item.FilePath);
-                    // Extraction overwrites existing files. The temporary zip is deleted even when
-                    // extraction throws.
-                    try { ZipFile.ExtractToDirectory(tempZip, deployDir, true); }
-                    finally { try { File.Delete(tempZip); } catch { } }
-                    // 大型服务端没有写进资源段——这里要接回来，部署出去才是完整的
-                    DorrolixArchive.MaterializeInto(_item.FilePath, deployDir);
-                });
+                    DarkDialog.ShowWarning("部署失败：" + error, "无法重新打包");
+                    return "";
+                }
                 var s = settings;
                 s.DeployedVersions ??= new List<DeployedVersionEntry>();
                 // Any earlier entry with the same PageId is removed first, so the settings keep

@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Text;
 using System.Text.Json;
 using ObbeLix.Client.Helpers;
+using ObbeLix.Client.Models;
 
 namespace ObbeLix.Client.Tests;
 
@@ -33,6 +34,24 @@ public class DeployerTests
         var cfg = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(Path.Combine(target, "dorrolix.config")))!;
         Assert.Equal(target, cfg["deploy_root"]);
         Assert.Equal("安装包不存在", DorrolixDeployer.ExtractAndFix(Path.Combine(dir.Path, "none.ggmz"), target));
+    }
+
+    [Fact]
+    public void CreatorPackDeployedFromTheLibraryPointsIntoTheDeployFolder()
+    {
+        // The creator packs its version folder as the deploy root; the library deploys with ExtractAndFix.
+        using var dir = new TestDir();
+        var src = Path.Combine(dir.Path, "server");
+        dir.File("server/Mir200/!Setup.txt", $"EnvirDir={src}\\Mir200\\Envir\\\r\n");
+        dir.File("server/Mir200/Envir/Map.txt", "0");
+        var ggmz = DorrolixPackager.Pack(src, "GOM", Path.Combine(dir.Path, "out", "v.ggmz"),
+            VersionMetaStore.ToJson(new VersionMeta { PackId = "P7" }), null);
+        var target = Path.Combine(dir.Path, "deploy");
+
+        Assert.Null(DorrolixDeployer.ExtractAndFix(ggmz, target));
+        Assert.Equal($"EnvirDir={target}\\Mir200\\Envir\\\r\n", Setup(target));
+        Assert.True(VersionMetaStore.TryLoad(target, out var meta));
+        Assert.Equal("P7", meta!.PackId);
     }
 
     [Fact]
