@@ -1235,7 +1235,7 @@ namespace ObbeLix.Client.ViewModels
         {
             var sorted = LobbySortMode switch
             {
-                1 => PublicGames.OrderByDescending(g => g.Uptime).ToList(),
+                1 => PublicGames.OrderByDescending(g => TryParseHours(g.Uptime)).ToList(),
                 2 => PublicGames.OrderByDescending(g => g.Popularity).ToList(),
                 _ => PublicGames.ToList()
             };

@@ -250,6 +250,13 @@ namespace ObbeLix.Client.Views
             }
         }
 
+        private void ForgotPassword_Click(object sender, RoutedEventArgs e)
+        {
+            // ForgotPassword reads the user name from LoginUsername.
+            _vm.LoginUsername = TxtUsername.Text?.Trim() ?? "";
+            _vm.ForgotPasswordCommand.Execute(null);
+        }
+
         private async void Register_Click(object sender, RoutedEventArgs e)
         {
             var user    = RegUsername.Text?.Trim();
