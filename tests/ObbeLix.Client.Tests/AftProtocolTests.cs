@@ -49,7 +49,22 @@ public class AftProtocolTests
         return Encoding.ASCII.GetString(data);
     }
 
-    private static byte[] Reply(int recog, ushort ident) => Encoding.ASCII.GetBytes("#" + new AftDefaultMessage(recog, ident).Encode() + "!");
+    private static byte[] Reply(int recog, ushort ident, string body = "")
+        => Encoding.ASCII.GetBytes("#" + new AftDefaultMessage(recog, ident).Encode() + AftSixBit.EncodeString(body) + "!");
+
+    /// <summary>
+    /// A fake LoginGate that answers one account request, on the AFT3 path after the handshake, and
+    /// returns the request as it reads it: the 16-character header, then the body.
+    /// </summary>
+    private static (int Port, Task<string> Served) AccountGate(bool aft, int reply, int recog = 0, string body = "")
+        => Gate(async s =>
+        {
+            var key = aft ? CfbDecrypt(new GostBlockCipher(), AftCrypto.HandshakeKey, (await ReadFrame(s))[2..]) : "";
+            var frame = (await ReadFrame(s))[2..];
+            await s.WriteAsync(Reply(recog, (ushort)reply, body));
+            while (await s.ReadAsync(new byte[256]) > 0) { }
+            return aft ? CfbDecrypt(new MarsBlockCipher(), key, frame) : frame;
+        });
 
     [Theory]
     [InlineData(504, AftOutcome.Success)]
@@ -120,5 +135,55 @@ public class AftProtocolTests
 
         Assert.Equal(expected, result);
         Assert.Equal(2002, BitConverter.ToUInt16(AftSixBit.Decode(frame.Substring(2, 16)), 4));
+    }
+
+    // As QuickChangePasswordWindow asks: the AFT3 client, or the classic LoginGate packet.
+    [Theory]
+    [InlineData(false, 506, 0, "SUCCESS")]
+    [InlineData(true, 506, 0, "密码修改成功")]
+    [InlineData(true, 507, -1, "修改密码失败: 原密码不正确")]   // the gate refuses the old password
+    public async Task ChangePasswordAgainstFakeLoginGate(bool aft, int reply, int recog, string expected)
+    {
+        var (port, served) = AccountGate(aft, reply, recog);
+        string detail;
+        if (aft)
+        {
+            await using var client = new AftProtocolClient("127.0.0.1", port);
+            await client.ConnectAsync();
+            detail = (await client.ChangePasswordAsync("tester", "old", "new")).Detail;
+        }
+        else detail = await GamePacketHelper.SendChangePasswordPacket("tester", "old", "new", "127.0.0.1", port);
+        var request = await served;
+
+        Assert.Equal(expected, detail);
+        Assert.Equal(2003, AftDefaultMessage.Decode(request[..16]).Ident);
+        Assert.Equal("tester\told\tnew", AftSixBit.DecodeString(request[16..]));
+    }
+
+    // As QuickGetBackPasswordWindow asks and reads the password from the answer.
+    [Theory]
+    [InlineData(false, 3004, 3042)]
+    [InlineData(true, 508, 2005)]
+    public async Task GetBackPasswordAgainstFakeLoginGate(bool aft, int reply, int ident)
+    {
+        var (port, served) = AccountGate(aft, reply, body: "密码9");
+        string? password = null;
+        if (aft)
+        {
+            await using var client = new AftProtocolClient("127.0.0.1", port);
+            await client.ConnectAsync();
+            var r = await client.GetBackPasswordAsync("tester", "q1", "a1", "q2", "a2", "2000-01-01");
+            if (r.Ok) password = r.Text;
+        }
+        else
+        {
+            var resp = await GamePacketHelper.SendGetBackPasswordPacket("tester", "q1", "a1", "q2", "a2", "2000-01-01", "127.0.0.1", port);
+            if (resp.StartsWith("SUCCESS:", StringComparison.Ordinal)) password = resp["SUCCESS:".Length..];
+        }
+        var request = await served;
+
+        Assert.Equal("密码9", password);
+        Assert.Equal(ident, AftDefaultMessage.Decode(request[..16]).Ident);
+        Assert.Equal("tester\tq1\ta1\tq2\ta2\t2000-01-01", AftSixBit.DecodeString(request[16..]));
     }
 }
