@@ -1,5 +1,6 @@
 // Stand-in for the platform backend: engine pack library (uploads published at once, downloads
-// charged from the points balance), engine signatures, client config and problem reports.
+// charged from the points balance), engine signatures (from the catalog's component packs that
+// whoever runs it puts in <DataDir>/static/engine-packs/), client config and problem reports.
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -29,24 +30,23 @@ public sealed partial class Backend
 
     /// <summary>
     /// The standard files of an engine family (pack_key of a catalog engine or variant): every exe in
-    /// the newest engine pack uploaded for that engine, with its path, md5 and size.
+    /// the component pack of its recommended variant (<DataDir>/static/engine-packs/…), with its path,
+    /// md5 and size; null where that pack is missing or holds no exe.
     /// </summary>
     private object? Signature(string key)
     {
         var engine = (JsonNode.Parse(_catalogJson)!["engines"] as JsonArray ?? new JsonArray()).FirstOrDefault(e =>
             string.Equals((string?)e?["pack_key"], key, StringComparison.OrdinalIgnoreCase) ||
             (e?["variants"] as JsonArray ?? new JsonArray()).Any(v => string.Equals((string?)v?["pack_key"], key, StringComparison.OrdinalIgnoreCase)));
-        var name = (string?)engine?["name"];
-        EnginePack? pack;
-        lock (_lock) pack = _packs.LastOrDefault(p => p.Engine == name);
-        if (pack == null) return null;
-        using var zip = ZipFile.OpenRead(Path.Combine(_dataDir, pack.File));
+        var variant = (engine?["variants"] as JsonArray ?? new JsonArray()).FirstOrDefault(v => (bool?)v?["recommended"] == true);
+        if (ZipPath((string?)variant?["components_zip"] ?? "") is not { } pack || !File.Exists(pack)) return null;
+        using var zip = ZipFile.OpenRead(pack);
         var files = zip.Entries.Where(e => e.Name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)).Select(e =>
         {
             using var s = e.Open();
             return new { size = e.Length, path = e.FullName, md5 = Convert.ToHexString(MD5.HashData(s)) };
         }).ToList();
-        return new { engine = name, pack_key = key, files };
+        return files.Count == 0 ? null : new { engine = (string?)engine?["name"], pack_key = key, files };
     }
 
     private void MapEngines(RouteGroupBuilder api)

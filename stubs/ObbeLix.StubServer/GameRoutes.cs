@@ -60,7 +60,7 @@ public sealed partial class Backend
             {
                 var isNew = !_shareCodes.TryGetValue(hwid, out var code);
                 while (code == null || (isNew && _shareCodes.ContainsValue(code)))
-                    code = Convert.ToHexString(RandomNumberGenerator.GetBytes(4));
+                    code = RandomNumberGenerator.GetString("ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789", 4);
                 _shareCodes[hwid] = code;
                 return Ok(new { share_code = code, is_new = isNew });
             }

@@ -138,8 +138,10 @@ public sealed partial class Backend
             lock (_lock)
             {
                 // An empty or unknown id starts a new page; a known id must be the caller's own.
+                // New ids begin with "pg", so an old-site version id (the old site numbers its versions) never
+                // names one: the import tool's first draft of a version is sent with that id.
                 if (!_pages.TryGetValue(Str(b, "id"), out var p))
-                    _pages[(p = new Page { Id = (_nextPageId++).ToString(), Owner = u.Name }).Id] = p;
+                    _pages[(p = new Page { Id = "pg" + _nextPageId++, Owner = u.Name }).Id] = p;
                 else if (p.Owner != u.Name) return Fail("page not found", 404);
                 foreach (var f in DraftFields)
                     p.Fields[f] = b[f]?.DeepClone();
@@ -205,7 +207,8 @@ public sealed partial class Backend
             if (u == null) return Fail(err, 401);
             var file = (await ctx.Request.ReadFormAsync()).Files["zip"];
             if (file == null || file.Length == 0) return Fail("zip file required");
-            var rel = SaveFile(file, "static/zips", file.FileName);
+            // Packs of the same name stay apart: each upload gets its own file name.
+            var rel = SaveFile(file, "static/zips", Guid.NewGuid().ToString("N")[..12] + "_" + Path.GetFileName(file.FileName));
             return Results.Json(new { success = true, url = "/" + string.Join('/', rel.Split('/').Select(Uri.EscapeDataString)) });
         });
 

@@ -1,5 +1,7 @@
 // Stand-in for the platform backend (the /api/v1 routes that Services/ApiService.cs calls) and for the
 // old-site import API; it is not the real server. State lives in memory, uploaded files in a folder.
+// Outside files it cannot make (the engines' component packs static/engine-packs/<pack_key>.zip,
+// static/zips/64_DBC2000.zip) it serves from <DataDir>/static/, where whoever runs it puts them.
 // The relay itself (frps) is not part of it: create-game only hands out the frpc configuration and
 // the relay ports from the settings. Billing stays unpaid: every balance starts at 0 and no route
 // credits one; only a test's own in-process call (Credit) does.
