@@ -66,6 +66,7 @@ public sealed class OnlineTests : IAsyncLifetime
     {
         var host = await SignedUp("host");
         var code = (await host.RegisterShareCode("HW-HOST"))!.ShareCode;
+        Assert.Matches("^[A-Z0-9]{4}$", code); // the player page connects only by such a code
         var req = new CreateGameRequest { HWID = "HW-HOST", ShareCode = "NOT-MINE", PortCount = 3, GameName = "热血", ServerName = "一区" };
         Assert.Contains("share_code not registered", (await host.CreateGameAsync(req)).error);
         req.ShareCode = code;
@@ -123,7 +124,8 @@ public sealed class OnlineTests : IAsyncLifetime
         Assert.Equal(bytes, head.Concat(await rest.Content.ReadAsByteArrayAsync()).ToArray());
 
         // A priced page: refused with a zero balance, bought once the test credits the buyer.
-        page = new GamePage { Name = "收费版", Engine = "龙腾", Price = 29, ZipFile = author.BaseUrl + (await author.UploadPageZip(Ggmz("paid"))).url };
+        // Uploaded under the free pack's file name, as the creator names every pack after the version.
+        page = new GamePage { Name = "收费版", Engine = "龙腾", Price = 29, ZipFile = author.BaseUrl + (await author.UploadPageZip(Ggmz("paid"), "free.ggmz")).url };
         var (paidId, _) = await author.SaveDraft(page);
         Assert.True((await author.SubmitDraft(paidId!)).ok);
         Assert.False((await buyer.BuyPage(paidId!)).success);
@@ -139,14 +141,14 @@ public sealed class OnlineTests : IAsyncLifetime
         Assert.Contains(await buyer.GetStoneLedger(), e => e.Type == "buy_page" && e.Ref == paidId);
         Assert.Equal(0, (await buyer.GetPlayerInfoWithError()).data!.SpiritStones);
         Assert.Equal((29d, 2), await author.GetRevenue());
+        Assert.Equal(bytes, await http.GetByteArrayAsync(await buyer.GetSlowDownloadUrl(id!)));
     }
 
     [Fact]
-    public async Task EnginePackUploadQuoteDownloadAndSignature()
+    public async Task EnginePackUploadQuoteAndDownload()
     {
         var uploader = await SignedUp("uploader");
-        var pack = Path.Combine(_dir.Path, "engine.zip");
-        ZipFile.CreateFromDirectory(Path.GetDirectoryName(_dir.File("engine/Mir200/M2Server.exe", "standard exe"))!, pack);
+        var pack = Ggmz("engine"); // EngineUploadDialog uploads .ggmz packs
         Assert.Equal((true, (string?)null), await uploader.UploadEnginePack(pack, "龙腾", "1.0-20240101", "龙腾标准", "说明"));
         var item = Assert.Single((await new ApiService(_server.BaseUrl).GetEngineLibrary())!);
 
@@ -160,14 +162,28 @@ public sealed class OnlineTests : IAsyncLifetime
         Assert.Equal(await File.ReadAllBytesAsync(pack), await File.ReadAllBytesAsync(dest));
         quote = await user.QuoteEnginePackDownload(item.Id);
         Assert.Equal((0L, false, true), (quote.cost, quote.owned, quote.price0));
+    }
 
-        // The standard files of the engine come from its pack: a folder holding the same exe matches.
+    [Fact]
+    public async Task ComponentPackRepairsTheGatesAndGivesTheEngineSignature()
+    {
+        // Component packs are outside files: whoever runs the stand-in puts them in its data folder.
+        var pack = Path.Combine(_dir.Path, "server", "static", "engine-packs", "longteng.zip");
+        Directory.CreateDirectory(Path.GetDirectoryName(pack)!);
+        _dir.File("pack/LoginGate/LoginGate.exe", "standard gate");
+        ZipFile.CreateFromDirectory(Path.Combine(_dir.Path, "pack"), pack);
+        var deploy = Path.GetDirectoryName(Path.GetDirectoryName(_dir.File("deploy/Mir200/!Setup.txt"))!)!;
+        var gate = _dir.File("deploy/LoginGate/LoginGate.exe", "changed gate");
         await WithSettings(async () =>
         {
+            Assert.True(await CategoryCatalog.RefreshAsync(new ApiService(_server.BaseUrl)));
             var sig = await EngineSignature.GetAsync("longteng");
-            Assert.True(sig!.Compare(Path.Combine(_dir.Path, "engine")).AllMatched);
-            _dir.File("engine/Mir200/M2Server.exe", "changed exe");
-            Assert.False(sig.Compare(Path.Combine(_dir.Path, "engine")).AllMatched);
+            Assert.False(sig!.Compare(deploy).AllMatched);
+            var (ok, msg) = await ServerController.ReplaceComponentsAsync(_server.BaseUrl, deploy, "龙腾", null, ServerController.ForcedOverrideDirs("龙腾"), null, null);
+            Assert.True(ok, msg);
+            Assert.Equal("standard gate", File.ReadAllText(gate));
+            Assert.True(sig.Compare(deploy).AllMatched);
+            Assert.Null(await EngineSignature.GetAsync("u2")); // no u2 pack in the data folder: signature not found
         });
     }
 
@@ -183,6 +199,7 @@ public sealed class OnlineTests : IAsyncLifetime
 
             Assert.True(await CategoryCatalog.RefreshAsync(new ApiService(_server.BaseUrl)));
             Assert.Equal("longteng", CategoryCatalog.PackKey("龙腾"));
+            Assert.Equal("AFT3", CategoryCatalog.NameForExe("A.F.T.Engine"));
         });
         var api = await SignedUp("reporter");
         Assert.Equal((true, (string?)null), await api.UploadProblemVersion(Ggmz("problem"), "启动即崩溃", @"D:\v", "龙腾"));
