@@ -422,7 +422,7 @@ internal static class ConfigPathRepair
         }
     }
 
-    private static Encoding GetGbk()
+    internal static Encoding GetGbk()
     {
         // On .NET 8, "GBK" resolves only once CodePagesEncodingProvider is registered. Otherwise
         // Encoding.Default, which is UTF-8, is used.

@@ -601,7 +601,7 @@ static class DbcHelper
     static bool IsDirectoryInsideRoot(string path, string root)
         => !string.IsNullOrWhiteSpace(path) && Directory.Exists(path) && IsPathUnderRoot(path, root);
 
-    static bool IsPathUnderRoot(string path, string root)
+    internal static bool IsPathUnderRoot(string path, string root)
     {
         try
         {
@@ -1029,7 +1029,7 @@ static class DbcHelper
         return changed;
     }
 
-    static bool SetIniKeyInSection(string path, string section, string key, string value, Encoding enc)
+    internal static bool SetIniKeyInSection(string path, string section, string key, string value, Encoding enc)
     {
         try
         {

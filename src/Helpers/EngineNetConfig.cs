@@ -2,7 +2,6 @@ using System.IO;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Text;
 
 namespace ObbeLix.Client.Helpers;
 
@@ -15,12 +14,6 @@ public static class EngineNetConfig
 {
     private const string Loopback = "127.0.0.1";
     private static readonly string[] U2IpKeys = { "GSIP", "GDIP" };
-
-    private static Encoding Gbk()
-    {
-        try { return Encoding.GetEncoding("GBK"); }
-        catch { return Encoding.UTF8; }
-    }
 
     private static string ServerInfoPath(string root) => Path.Combine(root, "DBServer", "!serverinfo.txt");
     private static string U2IniPath(string root) => Path.Combine(root, "GameServer", "GameServer.ini");
@@ -38,7 +31,7 @@ public static class EngineNetConfig
             var info = ServerInfoPath(root);
             if (File.Exists(info))
             {
-                var enc = Gbk();
+                var enc = ConfigPathRepair.GetGbk();
                 var text = File.ReadAllText(info, enc);
                 var nl = text.IndexOf('\n');
                 var first = nl < 0 ? text : text[..nl];
@@ -115,7 +108,7 @@ public static class EngineNetConfig
             var info = ServerInfoPath(root);
             if (File.Exists(info))
             {
-                var first = File.ReadLines(info, Gbk()).FirstOrDefault() ?? "";
+                var first = File.ReadLines(info, ConfigPathRepair.GetGbk()).FirstOrDefault() ?? "";
                 foreach (var t in first.Split(' ', StringSplitOptions.RemoveEmptyEntries))
                     if (IsIpv4Token(t)) list.Add((@"DBServer\!serverinfo.txt", t));
             }
@@ -133,18 +126,16 @@ public static class EngineNetConfig
 
     // ───────────── INI（GBK，保留原有行尾与其它内容） ─────────────
 
-    /// <summary>读取 key 的值（section 为空时不限节）；没有返回 ""。</summary>
-    internal static string ReadIniKey(string path, string key, string? section = null)
+    /// <summary>读取 key 的值（不限节）；没有返回 ""。</summary>
+    internal static string ReadIniKey(string path, string key)
     {
         try
         {
-            bool inSection = section == null;
-            foreach (var raw in File.ReadLines(path, Gbk()))
+            foreach (var raw in File.ReadLines(path, ConfigPathRepair.GetGbk()))
             {
                 var line = raw.Trim();
-                if (line.StartsWith("[")) { inSection = section == null || line.Equals("[" + section + "]", StringComparison.OrdinalIgnoreCase); continue; }
                 var eq = line.IndexOf('=');
-                if (!inSection || eq <= 0 || line.StartsWith(";")) continue;
+                if (eq <= 0 || line.StartsWith("[") || line.StartsWith(";")) continue;
                 if (line[..eq].Trim().Equals(key, StringComparison.OrdinalIgnoreCase)) return line[(eq + 1)..].Trim();
             }
         }
@@ -152,22 +143,21 @@ public static class EngineNetConfig
         return "";
     }
 
-    /// <summary>把 key（section 为空时不限节）的值设为 value，只在有变化时写回；返回是否找到该键。</summary>
-    internal static bool SetIniKey(string path, string key, string value, string? section = null)
+    /// <summary>把 key（不限节）的值设为 value，只在有变化时写回；返回是否找到该键。</summary>
+    internal static bool SetIniKey(string path, string key, string value)
     {
         try
         {
-            var enc = Gbk();
+            var enc = ConfigPathRepair.GetGbk();
             var text = File.ReadAllText(path, enc);
             var nl = text.Contains("\r\n") ? "\r\n" : "\n";
             var lines = text.Replace("\r\n", "\n").Split('\n');
-            bool inSection = section == null, found = false, changed = false;
+            bool found = false, changed = false;
             for (int i = 0; i < lines.Length; i++)
             {
                 var line = lines[i].Trim();
-                if (line.StartsWith("[")) { inSection = section == null || line.Equals("[" + section + "]", StringComparison.OrdinalIgnoreCase); continue; }
                 var eq = line.IndexOf('=');
-                if (!inSection || eq <= 0 || line.StartsWith(";")) continue;
+                if (eq <= 0 || line.StartsWith("[") || line.StartsWith(";")) continue;
                 if (!line[..eq].Trim().Equals(key, StringComparison.OrdinalIgnoreCase)) continue;
                 found = true;
                 if (line[(eq + 1)..].Trim() == value) continue;

@@ -110,7 +110,7 @@ public sealed class EngineSignature
         return null;
     }
 
-    private static string Md5OfFile(string path)
+    internal static string Md5OfFile(string path)
     {
         // FileShare.ReadWrite allows hashing while a running engine has the exe open.
         using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 81920);

@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.ServiceProcess;
 using System.Text;
 using System.Text.Json;
@@ -109,8 +108,8 @@ public static class ServerController
         EngineDirs.Any(d => Directory.Exists(Path.Combine(dir, d)))
         || Directory.Exists(Path.Combine(dir, "Envir", "MonItems"));
 
-    /// <summary>广度优先往下找（最多 4 层），返回第一个满足条件的目录。</summary>
-    private static string SearchDown(string? folder, Func<string, bool> match)
+    /// <summary>广度优先往下找（最多 4 层），返回第一个满足条件的目录；skip 为真的子目录不进入。</summary>
+    private static string SearchDown(string? folder, Func<string, bool> match, Func<string, bool>? skip = null)
     {
         try
         {
@@ -128,7 +127,7 @@ public static class ServerController
                 string[] subs;
                 try { subs = Directory.GetDirectories(dir); } catch { continue; }
                 Array.Sort(subs, StringComparer.OrdinalIgnoreCase);
-                foreach (var s in subs) queue.Enqueue((s, depth + 1));
+                foreach (var s in subs) if (skip == null || !skip(s)) queue.Enqueue((s, depth + 1));
             }
         }
         catch { }
@@ -428,14 +427,10 @@ public static class ServerController
         finally { CloseHandle(h); }
     }
 
+    /// <summary>DbcHelper.IsPathUnderRoot 要的根是完整路径加一个结尾分隔符，这里先补成那样。</summary>
     private static bool IsUnder(string? path, string root)
     {
-        if (string.IsNullOrWhiteSpace(path) || string.IsNullOrWhiteSpace(root)) return false;
-        try
-        {
-            var r = Path.GetFullPath(root).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
-            return Path.GetFullPath(path).StartsWith(r, StringComparison.OrdinalIgnoreCase);
-        }
+        try { return !string.IsNullOrWhiteSpace(root) && DbcHelper.IsPathUnderRoot(path, Path.GetFullPath(root).TrimEnd('\\', '/') + Path.DirectorySeparatorChar); }
         catch { return false; }
     }
 
@@ -779,9 +774,7 @@ public static class ServerController
     {
         try
         {
-            var path = Path.Combine(root, WindowIni);
-            var v = File.Exists(path) ? EngineNetConfig.ReadIniKey(path, "Hidden", iniSection) : "";
-            return v != "0";
+            return DbcHelper.ReadIniSection(Path.Combine(root, WindowIni), iniSection).GetValueOrDefault("Hidden", "") != "0";
         }
         catch { return true; }
     }
@@ -792,8 +785,9 @@ public static class ServerController
         {
             var path = Path.Combine(root, WindowIni);
             var text = File.Exists(path) ? File.ReadAllText(path) : "";
-            if (!EngineNetConfig.SetIniKey(path, "Hidden", hidden ? "1" : "0", section))
-                File.WriteAllText(path, text.TrimEnd() + (text.Trim() == "" ? "" : "\r\n") + $"[{section}]\r\nHidden={(hidden ? 1 : 0)}\r\n");
+            if (DbcHelper.ReadIniSection(path, section).ContainsKey("Hidden"))
+                DbcHelper.SetIniKeyInSection(path, section, "Hidden", hidden ? "1" : "0", ConfigPathRepair.GetGbk());
+            else File.WriteAllText(path, text.TrimEnd() + (text.Trim() == "" ? "" : "\r\n") + $"[{section}]\r\nHidden={(hidden ? 1 : 0)}\r\n");
         }
         catch { }
     }
@@ -806,7 +800,7 @@ public static class ServerController
             if (string.IsNullOrWhiteSpace(serverRoot) || !Directory.Exists(serverRoot)) return;
             var path = Path.Combine(serverRoot, WindowIni);
             foreach (var d in Defs)
-                if (!File.Exists(path) || EngineNetConfig.ReadIniKey(path, "Hidden", d.IniSection) == "")
+                if (DbcHelper.ReadIniSection(path, d.IniSection).GetValueOrDefault("Hidden", "") == "")
                     WriteWindowHidden(serverRoot, d.IniSection, true);
         }
         catch { }
@@ -905,13 +899,10 @@ public static class ServerController
         finally { if (tmp != null) try { File.Delete(tmp); } catch { } }
     }
 
+    /// <summary>文件的 MD5；读不到（含不存在）时 ""。</summary>
     internal static string Md5Of(string path)
     {
-        try
-        {
-            using var fs = File.OpenRead(path);
-            return Convert.ToHexString(MD5.HashData(fs));
-        }
+        try { return EngineSignature.Md5OfFile(path); }
         catch { return ""; }
     }
 
@@ -956,28 +947,11 @@ public static class ServerController
         if (string.IsNullOrWhiteSpace(root)) return null;
         lock (MySqlCache)
             if (MySqlCache.TryGetValue(root, out var cached)) return cached;
-        string? found = null;
-        try
-        {
-            var queue = new Queue<(string Dir, int Depth)>();
-            queue.Enqueue((root, 0));
-            while (queue.Count > 0 && found == null)
-            {
-                var (dir, depth) = queue.Dequeue();
-                if (Path.GetFileName(dir).Equals("bin", StringComparison.OrdinalIgnoreCase))
-                    found = new[] { "mysqld.exe", "mysqld-nt.exe" }.Select(n => Path.Combine(dir, n)).FirstOrDefault(File.Exists);
-                if (depth >= 4) continue;
-                string[] subs;
-                try { subs = Directory.GetDirectories(dir); } catch { continue; }
-                foreach (var sub in subs)
-                {
-                    // 数据目录文件多，跳过
-                    if (Path.GetFileName(sub).Equals("data", StringComparison.OrdinalIgnoreCase)) continue;
-                    queue.Enqueue((sub, depth + 1));
-                }
-            }
-        }
-        catch { }
+        string? Mysqld(string dir) => Path.GetFileName(dir).Equals("bin", StringComparison.OrdinalIgnoreCase)
+            ? new[] { "mysqld.exe", "mysqld-nt.exe" }.Select(n => Path.Combine(dir, n)).FirstOrDefault(File.Exists) : null;
+        // 数据目录文件多，跳过
+        var bin = SearchDown(root, d => Mysqld(d) != null, d => Path.GetFileName(d).Equals("data", StringComparison.OrdinalIgnoreCase));
+        var found = bin == "" ? null : Mysqld(bin);
         lock (MySqlCache) MySqlCache[root] = found;
         return found;
     }
