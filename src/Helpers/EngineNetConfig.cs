@@ -22,10 +22,12 @@ public static class EngineNetConfig
     private static bool IsIpv4Token(string s) =>
         s.Count(ch => ch == '.') == 3 && IPAddress.TryParse(s, out var a) && a.AddressFamily == AddressFamily.InterNetwork;
 
-    public static void SetExternalIp(string root, string ip)
+    /// <summary>返回是否写回了任一文件（写不进去的不算）。</summary>
+    public static bool SetExternalIp(string root, string ip)
     {
-        if (string.IsNullOrWhiteSpace(root) || !IsIpv4Token(ip ?? "")) return;
+        if (string.IsNullOrWhiteSpace(root) || !IsIpv4Token(ip ?? "")) return false;
         root = Root(root);
+        bool wrote = false;
         try
         {
             var info = ServerInfoPath(root);
@@ -39,13 +41,14 @@ public static class EngineNetConfig
                 for (int i = 0; i < parts.Length; i++)
                     if (IsIpv4Token(parts[i].Trim())) parts[i] = parts[i].Replace(parts[i].Trim(), ip);
                 var line = string.Join(" ", parts);
-                if (line != first) File.WriteAllText(info, line + (nl < 0 ? "" : text[nl..]), enc);
+                if (line != first) { File.WriteAllText(info, line + (nl < 0 ? "" : text[nl..]), enc); wrote = true; }
             }
         }
         catch { }
         var u2 = U2IniPath(root);
         if (File.Exists(u2))
-            foreach (var k in U2IpKeys) SetIniKey(u2, k, ip);
+            foreach (var k in U2IpKeys) wrote |= SetIniKey(u2, k, ip);
+        return wrote;
     }
 
     public static void RevertExternalIp(string root) => SetExternalIp(root, Loopback);
@@ -143,7 +146,7 @@ public static class EngineNetConfig
         return "";
     }
 
-    /// <summary>把 key（不限节）的值设为 value，只在有变化时写回；返回是否找到该键。</summary>
+    /// <summary>把 key（不限节）的值设为 value，只在有变化时写回；返回是否写回了改动（读写失败为 false）。</summary>
     internal static bool SetIniKey(string path, string key, string value)
     {
         try
@@ -152,20 +155,19 @@ public static class EngineNetConfig
             var text = File.ReadAllText(path, enc);
             var nl = text.Contains("\r\n") ? "\r\n" : "\n";
             var lines = text.Replace("\r\n", "\n").Split('\n');
-            bool found = false, changed = false;
+            bool changed = false;
             for (int i = 0; i < lines.Length; i++)
             {
                 var line = lines[i].Trim();
                 var eq = line.IndexOf('=');
                 if (eq <= 0 || line.StartsWith("[") || line.StartsWith(";")) continue;
                 if (!line[..eq].Trim().Equals(key, StringComparison.OrdinalIgnoreCase)) continue;
-                found = true;
                 if (line[(eq + 1)..].Trim() == value) continue;
                 lines[i] = line[..eq].Trim() + "=" + value;
                 changed = true;
             }
             if (changed) File.WriteAllText(path, string.Join(nl, lines), enc);
-            return found;
+            return changed;
         }
         catch { return false; }
     }

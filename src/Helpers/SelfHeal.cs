@@ -23,24 +23,21 @@ public static class SelfHeal
                 {
                     var cur = EngineNetConfig.ReadIniKey(ini, "GatePort");
                     if (cur == "" || cur == port.ToString()) continue;
-                    EngineNetConfig.SetIniKey(ini, "GatePort", port.ToString());
-                    log?.Invoke($"[自愈] {dir}\\{Path.GetFileName(ini)}: GatePort {cur} → {port}");
+                    if (EngineNetConfig.SetIniKey(ini, "GatePort", port.ToString()))
+                        log?.Invoke($"[自愈] {dir}\\{Path.GetFileName(ini)}: GatePort {cur} → {port}");
                 }
 
             foreach (var ini in IniFiles(Path.Combine(root, "LoginSrv")))
             {
                 var cur = EngineNetConfig.ReadIniKey(ini, "EnableMakingID");
                 if (!cur.Equals("FALSE", StringComparison.OrdinalIgnoreCase) && cur != "0") continue;
-                EngineNetConfig.SetIniKey(ini, "EnableMakingID", cur == "0" ? "1" : "TRUE");
-                log?.Invoke($"[自愈] LoginSrv\\{Path.GetFileName(ini)}: 已打开账号注册（EnableMakingID）");
+                if (EngineNetConfig.SetIniKey(ini, "EnableMakingID", cur == "0" ? "1" : "TRUE"))
+                    log?.Invoke($"[自愈] LoginSrv\\{Path.GetFileName(ini)}: 已打开账号注册（EnableMakingID）");
             }
 
             var ip = string.IsNullOrWhiteSpace(externalIp) ? "127.0.0.1" : externalIp.Trim();
-            if (EngineNetConfig.VerifyDirectConfig(root, ip).Count > 0)
-            {
-                EngineNetConfig.SetExternalIp(root, ip);
+            if (EngineNetConfig.VerifyDirectConfig(root, ip).Count > 0 && EngineNetConfig.SetExternalIp(root, ip))
                 log?.Invoke("[自愈] 引擎外网 IP → " + ip + (ip == "127.0.0.1" ? "（中继模式）" : "（公网直连）"));
-            }
         }
         catch (Exception ex) { log?.Invoke("[自愈] 跳过：" + ex.Message); }
     }

@@ -116,5 +116,12 @@ public class ServerControlTests
         Assert.Contains("EnableMakingID=TRUE", File.ReadAllText(ls));
         Assert.Equal("name 127.0.0.1 7100\r\n", File.ReadAllText(info));
         Assert.Equal(3, log.Count);
+
+        // A locked !serverinfo.txt is not written, so no IP change is logged.
+        File.WriteAllText(info, "name 1.2.3.4 7100\r\n");
+        log.Clear();
+        using (new FileStream(info, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            SelfHeal.Apply(d.Path, "", log.Add);
+        Assert.Empty(log);
     }
 }
