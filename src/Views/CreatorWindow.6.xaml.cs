@@ -581,6 +581,41 @@ namespace ObbeLix.Client.Views
             catch (Exception ex) { AppendValidateLog("❌ 启动 GameCenter.exe 失败：" + ex.Message); }
         }
 
-        private static bool IsServerRunningUnder(string root) => ServerController.IsEngineRunningUnder(root);
+        private static bool IsServerRunningUnder(string root)
+        {
+            // The root becomes a full path ending in exactly one backslash before it is compared
+            // with each process path, so "C:\Srv" and "C:\Srv\" are treated the same.
+            var rootFull = Path.GetFullPath(root).TrimEnd('\\') + "\\";
+            foreach (var name in ServerProcessNames)
+            {
+                Process[]? procs;
+                try { procs = Process.GetProcessesByName(name); } catch { continue; }
+                foreach (var p in procs)
+                {
+                    // Reading MainModule throws for processes this tool cannot open. Those are
+                    // skipped here, and the WMI query below gets a second look at them through
+                    // ExecutablePath.
+                    try
+                    {
+                        if (DbcHelper.IsPathUnderRoot(p.MainModule?.FileName, rootFull)) return true;
+                    }
+                    catch { }
+                    finally { p.Dispose(); }
+                }
+            }
+            try
+            {
+                // Builds a WQL IN list from the process names. For the names A and B it gives
+                // 'A.exe','B.exe', because Win32_Process.Name includes the extension.
+                var names = string.Join(",", ServerProcessNames.Select(n => "'" + n + ".exe'"));
+                using var searcher = new System.Management.ManagementObjectSearcher("SELECT ExecutablePath FROM Win32_Process WHERE Name IN (" + names + ")");
+                foreach (System.Management.ManagementBaseObject mo in searcher.Get())
+                {
+                    if (DbcHelper.IsPathUnderRoot(mo["ExecutablePath"]?.ToString(), rootFull)) return true;
+                }
+            }
+            catch { }
+            return false;
+        }
     }
 }
