@@ -42,7 +42,7 @@ public static class AftLauncherGuard
     /// <summary>Process names of the game client and of this launcher; these are never terminated.</summary>
     private static readonly string[] GameClientNames =
     {
-        "woool.dat", "woool.dat.update", "woool.exe", "wooolII.exe", "wooolcfg.exe",
+        "woool.dat", "woool.dat.update", "woool.exe", "wooolII.exe", "wooolcfg.exe", "wooolcfg",
         "DORROLIX", "DORROLIXLauncher", "DORROLIX_Free",
     };
 
@@ -72,7 +72,7 @@ public static class AftLauncherGuard
             {
                 string full = Normalize(path);
                 // Runs from inside the client folder but is not a game file: most likely foreign.
-                if (root.Length > 0 && !knownGame && full.StartsWith(root, StringComparison.OrdinalIgnoreCase)
+                if (root.Length > 0 && !knownGame && full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                     && !IsGameClientFile(full) && !IsUnderOurOwnFolder(full))
                     suspicious = true;
                 // Hash matches a known trojan: terminate even if outside the client folder.
@@ -144,7 +144,7 @@ public static class AftLauncherGuard
         string dir = Path.GetDirectoryName(fullPath) ?? "";
         // Separators are unified first so both slash styles match. Any ancestor folder named
         // publish counts.
-        return dir.Replace('\\', '/').Contains("/publish/", StringComparison.OrdinalIgnoreCase);
+        return (dir.Replace('\\', '/') + "/").Contains("/publish/", StringComparison.OrdinalIgnoreCase);
     }
 
     private static string SafeName(System.Diagnostics.Process p)
