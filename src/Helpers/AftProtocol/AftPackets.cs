@@ -70,8 +70,13 @@ public static class AftPackets
     {
         // A null value is written as an empty field, with length byte 0.
         var bytes = AftCrypto.Gbk.GetBytes(value ?? "");
-        var len = Math.Min(bytes.Length, maxLen);
-        while (len > 0 && len < bytes.Length && (bytes[len] & 0xC0) == 0x80) len--;
+        var len = 0;
+        while (len < bytes.Length)
+        {
+            var step = bytes[len] >= 0x81 && len + 1 < bytes.Length ? 2 : 1;
+            if (len + step > maxLen) break;
+            len += step;
+        }
         buffer[offset] = (byte)len;
         Array.Copy(bytes, 0, buffer, offset + 1, len);
         // The offset always skips the whole slot, so short values leave zero padding. For example,
