@@ -863,6 +863,8 @@ static class DbcHelper
             return true;
 
         var alias = GetAliasName(serverDir);
+        if (Path.IsPathRooted(alias))
+            return string.Equals(alias.TrimEnd('\\', '/'), dirActual.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);
         return SetAlias(alias, dirActual, log);
     }
 
