@@ -125,14 +125,11 @@ namespace ObbeLix.Client.Helpers
                     try
                     {
                         var discardBuffer = new byte[4096];
-                        var greetTask = stream.ReadAsync(discardBuffer, 0, discardBuffer.Length);
-                        // The greeting gets at most 2 seconds. If nothing arrives, registration
-                        // goes ahead without waiting longer.
-                        if (await Task.WhenAny(greetTask, Task.Delay(2000)) == greetTask)
-                        {
-                            int greetLen = await greetTask;
-                            Log($"[注册] 已丢弃 LoginGate 问候 ({greetLen} 字节)");
-                        }
+                        // The greeting gets at most 2 seconds. If nothing arrives, the read is
+                        // cancelled and registration goes ahead without waiting longer.
+                        using var greetCts = new CancellationTokenSource(2000);
+                        int greetLen = await stream.ReadAsync(discardBuffer, 0, discardBuffer.Length, greetCts.Token);
+                        Log($"[注册] 已丢弃 LoginGate 问候 ({greetLen} 字节)");
                     }
                     catch { /* 问候丢弃失败不影响注册 */ }
                 }
