@@ -191,6 +191,7 @@ internal static class MySqlHelper
                     if (rel.Length == 0 || rel.StartsWith("data\\", StringComparison.OrdinalIgnoreCase)) continue;
                     var dest = Path.GetFullPath(Path.Combine(mysqlRoot, rel));
                     if (!IsUnderPath(dest, mysqlRoot)) continue;
+                    if (e.Name.Length == 0) { Directory.CreateDirectory(dest); continue; }
                     var parent = Path.GetDirectoryName(dest);
                     if (!string.IsNullOrWhiteSpace(parent)) Directory.CreateDirectory(parent);
                     e.ExtractToFile(dest, overwrite: true);
@@ -249,9 +250,9 @@ internal static class MySqlHelper
             return true;
         }
 
-        // 使用系统服务 MySQL。
+        // 版本未自带 MySQL 时才使用系统服务 MySQL。
         var svc = ServerController.FindMySqlService();
-        if (svc != "")
+        if (svc != "" && ServerController.FindBundledMySql(serverRoot) == null)
         {
             log?.Invoke("启动 MySQL 服务: " + svc);
             ServerController.StartService(svc, 30);
