@@ -35,21 +35,18 @@ internal static class PackVerifier
         }
         catch (Exception ex) { return new Result(false, "无法准备部署目录：" + ex.Message); }
 
-        if (!LooksDeployed(deployDir))
+        log?.Invoke((LooksDeployed(deployDir) ? "正在覆盖解包到 " : "正在解包到 ") + deployDir);
+        try
         {
-            log?.Invoke("正在解包到 " + deployDir);
-            try
+            await Task.Run(() =>
             {
-                await Task.Run(() =>
-                {
-                    var plainZip = DorrolixCrypto.DecryptDorrolixToTempZip(packPath);
-                    try { ZipFile.ExtractToDirectory(plainZip, deployDir, true); }
-                    finally { try { File.Delete(plainZip); } catch { } }
-                    DorrolixArchive.MaterializeInto(packPath, deployDir);
-                });
-            }
-            catch (Exception ex) { return new Result(false, "解包失败：" + ex.Message); }
+                var plainZip = DorrolixCrypto.DecryptDorrolixToTempZip(packPath);
+                try { ZipFile.ExtractToDirectory(plainZip, deployDir, true); }
+                finally { try { File.Delete(plainZip); } catch { } }
+                DorrolixArchive.MaterializeInto(packPath, deployDir);
+            });
         }
+        catch (Exception ex) { return new Result(false, "解包失败：" + ex.Message); }
 
         var root = ServerController.FindServerRoot(deployDir);
         if (string.IsNullOrWhiteSpace(root) || !Directory.Exists(root)) return new Result(false, "未找到服务端目录");
