@@ -813,6 +813,8 @@ namespace ObbeLix.Client.ViewModels
                     // images were missing; those cases are only logged.
                     item.LocalServerDir = serverDir;
                     item.LocalImagesDir = imagesDir;
+                    if (!_downloadedIds.Contains(item.Version.Id))
+                        _downloadedIds.Add(item.Version.Id);
                     item.Status = ImportItemStatus.Downloaded;
                     item.IsSelected = true;
                     if (!DownloadedVersions.Contains(item))
@@ -1281,7 +1283,8 @@ namespace ObbeLix.Client.ViewModels
                     // Update draft with ZipFile URL
                     page.Id = draftId;
                     page.ZipFile = fullUrl;
-                    await _api.SaveDraft(page);
+                    var (zipDraftId, zipDraftMsg) = await _api.SaveDraft(page);
+                    if (zipDraftId is null) throw new Exception($"更新草稿失败: {zipDraftMsg}");
 
                     // ===== Step 5: Upload images to server =====
                     if (Directory.Exists(item.LocalImagesDir))
@@ -1309,7 +1312,8 @@ namespace ObbeLix.Client.ViewModels
 
 
                     // ===== Step 6: Submit =====
-                    await _api.SubmitDraft(draftId);
+                    var (finalOk, finalMsg) = await _api.SubmitDraft(draftId);
+                    if (!finalOk) throw new Exception($"提交审核失败: {finalMsg}");
 
                     // The draft was already submitted in step 1; it is submitted again after the
                     // package and image updates.
