@@ -1394,7 +1394,7 @@ namespace ObbeLix.Client.ViewModels
                 {
                     if (!DarkDialog.ShowConfirm("切换模式", "切换到玩家模式将停止当前游戏服务端，所有在线玩家将会掉线，确定要继续吗？"))
                         return;
-                    await StopGame();
+                    await StopGameCore(false);
                     await Task.Delay(1500);
                 }
                 else
@@ -1501,7 +1501,7 @@ namespace ObbeLix.Client.ViewModels
             OnPropertyChanged(nameof(IsShareCodeConnected));
             _gameLaunchTime = DateTime.MinValue;
             IsConnected = false;
-            CurrentGameId = "";
+            CurrentGameId = IsHosting ? HostingGameId : "";
             ConnectedServerName = "";
             ConnectedGameName = "";
             ConnectedAnnouncement = "";
@@ -2033,6 +2033,9 @@ namespace ObbeLix.Client.ViewModels
                 else if (IsHosting)
                 {
                     await StopGame();
+                    if (IsHosting) return;
+                    IsPlayerMode = true;
+                    CommandManager.InvalidateRequerySuggested();
                 }
                 else
                 {
@@ -3026,7 +3029,8 @@ namespace ObbeLix.Client.ViewModels
                     catch { }
                 }
 
-                AppendDetectionMessage("未找到 !Setup.txt 中的游戏名");
+                if (recordMessages)
+                    AppendDetectionMessage("未找到 !Setup.txt 中的游戏名");
                 OnLog?.Invoke("[检测] 未找到匹配的引擎进程，无法自动读取游戏名");
             }
             catch { }
