@@ -671,10 +671,10 @@ namespace ObbeLix.Client.Views
             {
                 var uri = new Uri(url);
                 var parts = uri.AbsolutePath.Split('/');
-                // Each path segment is escaped on its own. Splitting keeps the empty first
+                // Each path segment is unescaped, then escaped again on its own. Splitting keeps the empty first
                 // segment, so the leading slash survives. The query is appended unchanged, and an
                 // unparsable URL is returned as it was.
-                var encoded = string.Join("/", parts.Select(s => Uri.EscapeDataString(s)));
+                var encoded = string.Join("/", parts.Select(s => Uri.EscapeDataString(Uri.UnescapeDataString(s))));
                 return string.IsNullOrEmpty(uri.Query)
                     ? uri.Scheme + "://" + uri.Authority + encoded
                     : uri.Scheme + "://" + uri.Authority + encoded + uri.Query;
