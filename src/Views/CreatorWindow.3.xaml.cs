@@ -74,10 +74,10 @@ namespace ObbeLix.Client.Views
             BtnSubmitStep.IsEnabled = false;BtnSubmitStep.Content = "正在打包上传...";
             BtnSubmit.IsEnabled = false; BtnSubmit.Content = "正在上传附件...";
             if (string.IsNullOrWhiteSpace(_packedZipPath) || !File.Exists(_packedZipPath)) await PackVersionAsync();
-            // This check is the only failure test after packing. The method has no finally block,
-            // so every early return must re-enable both buttons itself.
+            // The method has no finally block, so every early return must re-enable both buttons
+            // itself.
             if (string.IsNullOrWhiteSpace(_packedZipPath) || !File.Exists(_packedZipPath)) { DarkDialog.ShowWarning("打包失败，请检查版本目录后重试。");BtnSubmitStep.IsEnabled = true;BtnSubmitStep.Content = "提交审核";BtnSubmit.IsEnabled = true; BtnSubmit.Content = "提交审核"; return; }
-            var page = BuildPage(); if (page == null) return;
+            var page = BuildPage(); if (page == null) { BtnSubmitStep.IsEnabled = true; BtnSubmitStep.Content = "提交审核"; BtnSubmit.IsEnabled = true; BtnSubmit.Content = "提交审核"; return; }
             // An empty Id makes SaveDraft create a new draft. The returned id is kept for the
             // upload and submit steps below.
             page.Id = _currentDraftId ?? "";
