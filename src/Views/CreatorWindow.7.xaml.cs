@@ -94,9 +94,18 @@ public partial class CreatorWindow : Window
             // The login launcher is copied into the 单机登录器 folder under the root, replacing any
             // file of the same name. The stored path points to that copy, not to the picked file.
             var folder = Path.Combine(_versionRoot, "单机登录器");
-            Directory.CreateDirectory(folder);
             var dest = Path.Combine(folder, Path.GetFileName(lFull));
-            File.Copy(lFull, dest, true);
+            try
+            {
+                Directory.CreateDirectory(folder);
+                if (!string.Equals(Path.GetFullPath(lFull), Path.GetFullPath(dest), StringComparison.OrdinalIgnoreCase))
+                    File.Copy(lFull, dest, true);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                DarkDialog.ShowWarning("复制单机登录器失败：" + ex.Message);
+                return false;
+            }
             _launcherFile = Path.GetRelativePath(_versionRoot, dest);
             _launcherSkipped = false;
 
@@ -165,8 +174,18 @@ public partial class CreatorWindow : Window
             var dest = Path.Combine(_versionRoot, "补丁", "Data");
             // Only 补丁 is created here. Data and its subfolders appear only when CopyDirectory
             // writes a file into them.
-            Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-            CopyDirectory(dataFull, dest);
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+                if (!string.Equals(Path.TrimEndingDirectorySeparator(Path.GetFullPath(dataFull)),
+                        Path.TrimEndingDirectorySeparator(Path.GetFullPath(dest)), StringComparison.OrdinalIgnoreCase))
+                    CopyDirectory(dataFull, dest);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                DarkDialog.ShowWarning("复制补丁失败：" + ex.Message);
+                return false;
+            }
             _patchDir = "补丁";
             AppendValidateLog($"✅ 已添加补丁: {_patchDir}/Data");
             TxtStep5.Text = "✅ " + _patchDir + "/";
