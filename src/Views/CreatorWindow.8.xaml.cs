@@ -103,6 +103,7 @@ public partial class CreatorWindow : Window
                 BtnExportStep.Visibility = hasZip ? Visibility.Collapsed : Visibility.Visible;
                 // 已上传的旧版本只有下载按钮，有按钮自解释，不加提示
                 BtnExportStep.Content = HasUploadedZip() ? "⬇ 下载现有版本" : "📦 生成 .ggmz";
+                BtnExportStep.IsEnabled = true;
                 BtnDeployNow.Visibility  = hasZip ? Visibility.Visible : Visibility.Collapsed;
                 BtnPublishNow.Visibility = (hasZip && CanPublishPacked()) ? Visibility.Visible : Visibility.Collapsed;
                 // 无 .ggmz 且草稿已入库 → 显示「重新打包」恢复路径
