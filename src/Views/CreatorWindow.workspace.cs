@@ -57,8 +57,9 @@ public partial class CreatorWindow
                     AppendValidateLog($"❌ 修复失败：{title}", "");
                     progressWin?.Finish($"❌ 修复失败：{title}");
                     failed = true;
-                    // Stop at the first failure; the rest of the snapshot is not run and is not
-                    // put back into _pendingIssues.
+                    // Stop at the first failure; the failed item and the rest of the snapshot are
+                    // not run and are put back into _pendingIssues.
+                    for (int j = i; j < queue.Count; j++) _pendingIssues.Add(queue[j]);
                     break;
                 }
                 progressWin?.Append($"✅ 已修复：{title}");
