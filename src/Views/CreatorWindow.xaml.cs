@@ -234,7 +234,7 @@ namespace ObbeLix.Client.Views
             // Must be set before Close(), because Close() raises Closing again and it must return
             // at the first check.
             _allowClose = true;
-            Close();
+            Dispatcher.BeginInvoke(new Action(Close));
         }
 
         /// <summary>
