@@ -14,6 +14,7 @@ public partial class EngineUploadDialog : Window
     private static string[] Engines => CategoryCatalog.Engines.ToArray();
     private readonly ApiService _api;
     private string _filePath = "";
+    private bool _uploading;
 
     public EngineUploadDialog(ApiService api)
     {
@@ -51,12 +52,13 @@ public partial class EngineUploadDialog : Window
 
     private void UpdateUploadEnabled()
     {
+        if (_uploading) return;
         var sizeGb = GetSizeGb(_filePath);
         BtnUpload.IsEnabled = !string.IsNullOrWhiteSpace(_filePath)
             && File.Exists(_filePath)
             && !string.IsNullOrWhiteSpace(CmbEngine.Text)
             && !string.IsNullOrWhiteSpace(TxtVersion.Text);
-        // Once a file is chosen, any edit replaces the status text with this size line.
+        // Once a file is chosen, any edit outside an upload replaces the status text with this size line.
         if (sizeGb > 0)
             TxtStatus.Text = $"文件大小约 {sizeGb:F2} GB，大文件上传可能需要较长时间。";
     }
@@ -90,6 +92,7 @@ public partial class EngineUploadDialog : Window
             return;
         }
 
+        _uploading = true;
         BtnUpload.IsEnabled = false;
         Bar.Visibility = Visibility.Visible;
         TxtStatus.Text = "正在上传，请勿关闭…";
@@ -120,6 +123,7 @@ public partial class EngineUploadDialog : Window
         }
         finally
         {
+            _uploading = false;
             BtnUpload.IsEnabled = true;
         }
     }
