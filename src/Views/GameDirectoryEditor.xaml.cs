@@ -17,6 +17,7 @@ public partial class GameDirectoryEditor : Window
 {
     private readonly string _rootPath;
     private string? _currentFilePath;
+    private Encoding? _currentEncoding;
     private bool _suppressTextChanged;
     private bool _textChanged;
 
@@ -204,11 +205,13 @@ public partial class GameDirectoryEditor : Window
                 // means the file is not GBK, so it is read as UTF-8 instead. If GBK is
                 // unavailable, GetEncoding throws and also ends up in the UTF-8 fallback.
                 if (!bytes.SequenceEqual(verify)) throw new Exception("not GBK");
+                _currentEncoding = gbk;
             }
             catch
             {
                 // fallback UTF-8
                 text = Encoding.UTF8.GetString(bytes);
+                _currentEncoding = new UTF8Encoding(false);
             }
 
             TxtEditor.Text = text;
@@ -255,9 +258,9 @@ public partial class GameDirectoryEditor : Window
 
         try
         {
-            var gbk = Encoding.GetEncoding("GBK");
-            // Saving always writes GBK, even for a file that was read as UTF-8.
-            File.WriteAllText(_currentFilePath, TxtEditor.Text, gbk);
+            var encoding = _currentEncoding ?? Encoding.GetEncoding("GBK");
+            // Saving writes the file in the encoding it was read with.
+            File.WriteAllText(_currentFilePath, TxtEditor.Text, encoding);
             _textChanged = false;
             BtnSave.Content = "\U0001F4BE 保存";
             BtnSave.Opacity = 0.5;
