@@ -766,6 +766,7 @@ namespace ObbeLix.Client.Views
             if (dialog.ShowDialog() != true) return;
 
             var selectedPath = dialog.FolderName;
+            if (item == null) return;
             // If the relative path cannot be computed, "." is kept, which refers to the base
             // directory itself.
             var relative = ".";
