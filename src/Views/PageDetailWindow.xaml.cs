@@ -658,7 +658,8 @@ namespace ObbeLix.Client.Views
             {
                 _isDownloading = false;
                 _isPaused = true;
-                _downloadCts?.Cancel();
+                if (_mirrorTask != null) DownloadTaskService.Pause(_mirrorTask);
+                else _downloadCts?.Cancel();
                 AppendLog("⏸ 下载已暂停");
                 UpdateTransferButtons();
                 return;
@@ -708,7 +709,8 @@ namespace ObbeLix.Client.Views
                 {
                     _isDownloading = false;
                     _isPaused = true;
-                    _downloadCts?.Cancel();
+                    if (_mirrorTask != null) DownloadTaskService.Pause(_mirrorTask);
+                    else _downloadCts?.Cancel();
                     AppendLog("⏸ 极速下载已暂停");
                     UpdateTransferButtons();
                     return;
