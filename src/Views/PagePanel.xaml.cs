@@ -170,6 +170,7 @@ public partial class PagePanel : UserControl
             && (DateTime.UtcNow - cached.At).TotalSeconds < 120)
         {
             ApplyPageResult(cached.Data);
+            ShowLoading(false);
             fromCache = true;
         }
 
