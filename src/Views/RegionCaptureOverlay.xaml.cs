@@ -81,9 +81,9 @@ public partial class RegionCaptureOverlay : Window
             int captureH = (int)Math.Round(_selection.Height * scaleY);
             if (captureW <= 0 || captureH <= 0) { Cancel(); return; }
 
-            // The overlay is hidden and given 120 ms to leave the screen, so its shading isn't
-            // copied into the shot.
-            Hide();
+            // The overlay is made fully transparent and given 120 ms to leave the screen, so its
+            // shading isn't copied into the shot.
+            Opacity = 0;
             await Task.Delay(120);
 
             string shotDir = Path.Combine(Path.GetTempPath(), "DORROLIX", "shots");
