@@ -19,6 +19,7 @@ namespace ObbeLix.Client.Views
 
         private DispatcherTimer _timer;
         private bool _busy;
+        private bool _starting;
         private bool _refreshing;
         private bool _initialized;
         private bool _monitoring;
@@ -1033,6 +1034,14 @@ namespace ObbeLix.Client.Views
         }
 
         private async Task RunStartAllAsync(bool interactive = true)
+        {
+            if (_busy || _starting || _insts.Count == 0) return;
+            _starting = true;
+            try { await RunStartAllCoreAsync(interactive); }
+            finally { _starting = false; }
+        }
+
+        private async Task RunStartAllCoreAsync(bool interactive)
         {
             if (_busy || _insts.Count == 0) return;
 
