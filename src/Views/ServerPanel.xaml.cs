@@ -1538,8 +1538,7 @@ public partial class ServerPanel : UserControl
             return;
         }
 
-        string drive = SettingsHelper.Load().DeployDrive ?? "D";
-        string deployDir = Path.Combine(drive + ":\\DORROLIX", "DORROLIX_" + info.PageId);
+        string deployDir = PendingDeployTarget(info);
         // An existing but empty directory skips the confirmation and is extracted into directly.
         if (Directory.Exists(deployDir) && Directory.GetFiles(deployDir, "*", SearchOption.AllDirectories).Length != 0)
         {
@@ -1647,13 +1646,15 @@ public partial class ServerPanel : UserControl
                 "M2Server", "MirServer", "GS", "WolServer", "GameServer", "A.F.T.Engine", "Rainbow", "CQ",
                 "U2Server", "U2", "PiaoYi", "XingHe", "LoginGate", "SelGate", "RunGate", "DBServer", "LoginSrv", "LogServer",
             };
+            // Only processes whose executable lives under the deploy directory are ended.
+            string dirPrefix = Path.GetFullPath(deployDir).TrimEnd('\\') + "\\";
             foreach (var processName in processNames)
             {
                 try
                 {
                     foreach (var p in Process.GetProcessesByName(processName))
                     {
-                        try { p.Kill(); } catch { }
+                        try { if (DbcHelper.IsPathUnderRoot(p.MainModule?.FileName, dirPrefix)) p.Kill(); } catch { }
                     }
                 }
                 catch { }
@@ -1733,8 +1734,9 @@ public partial class ServerPanel : UserControl
         if (string.IsNullOrWhiteSpace(info.PackId)) info.PackId = DeployIdentity.ReadPackId(info.ZipPath);
 
         var existing = DeployIdentity.FindExisting(settings.DeployedVersions ?? new List<DeployedVersionEntry>(), info.PageId, info.PackId, info.ZipPath);
-        string existingDir = existing != null && Directory.Exists(existing.DeployPath) ? existing.DeployPath : "";
-        // An existing record's directory is reused even when it carries a suffix such as "_2".
+        string existingDir = existing != null && Directory.Exists(Path.GetDirectoryName(existing.DeployPath)) ? existing.DeployPath : "";
+        // An existing record's directory is reused even when it carries a suffix such as "_2", or
+        // was just deleted for a redeploy.
         // Otherwise the default drive:\DORROLIX\DORROLIX_<id> path is used.
         string deployDir = !string.IsNullOrWhiteSpace(existingDir) ? existingDir : Path.Combine(drive + ":\\DORROLIX", "DORROLIX_" + info.PageId);
         string? dorrolixDeployRoot = "";
@@ -1978,6 +1980,9 @@ public partial class ServerPanel : UserControl
         // A root that ends with a separator is trimmed for the bare-root pass. For example,
         // "E:\pack\" becomes "E:\pack".
         string origNoSlash = originalRoot.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        // Replacements go through a placeholder first, so text that was already replaced is not
+        // matched again by a later pass.
+        const string rootMarker = "\u0000\u0001\u0000";
         await Task.Run(() =>
         {
             foreach (var (path, text) in files)
@@ -1990,19 +1995,20 @@ public partial class ServerPanel : UserControl
                     // root, so the separator after the root is kept in each path.
                     if (updated.Contains(originalRoot + "\\"))
                     {
-                        updated = updated.Replace(originalRoot + "\\", newRoot + "\\");
+                        updated = updated.Replace(originalRoot + "\\", rootMarker + "\\");
                         changed = true;
                     }
                     if (updated.Contains(originalRoot + "/"))
                     {
-                        updated = updated.Replace(originalRoot + "/", newRoot + "/");
+                        updated = updated.Replace(originalRoot + "/", rootMarker + "/");
                         changed = true;
                     }
                     if (updated.Contains(origNoSlash))
                     {
-                        updated = updated.Replace(origNoSlash, newRoot);
+                        updated = updated.Replace(origNoSlash, rootMarker);
                         changed = true;
                     }
+                    if (changed) updated = updated.Replace(rootMarker, newRoot);
                     // Only files whose text changed are rewritten, which leaves the timestamps of
                     // all other files untouched.
                     if (changed) File.WriteAllText(path, updated, Encoding.GetEncoding("GBK"));
@@ -2267,9 +2273,11 @@ public partial class ServerPanel : UserControl
 
         if (_selectedVersion != null)
         {
-            // This deletes the default-slot path built from the PageId, not the recorded
-            // DeployPath.
-            string dir = Path.Combine((SettingsHelper.Load().DeployDrive ?? "D") + ":\\DORROLIX", "DORROLIX_" + _selectedVersion.PageId);
+            // This deletes the recorded DeployPath, or the default-slot path built from the PageId
+            // when none is recorded.
+            string dir = !string.IsNullOrWhiteSpace(_selectedVersion.DeployPath)
+                ? _selectedVersion.DeployPath
+                : Path.Combine((SettingsHelper.Load().DeployDrive ?? "D") + ":\\DORROLIX", "DORROLIX_" + _selectedVersion.PageId);
             if (!DarkDialog.ShowConfirm("重新部署将删除以下目录的所有文件：\n\n" + dir + "\n\n确定要继续吗？\n此操作不可撤销。", "重新部署确认"))
                 return;
             if (!TryDeleteDeployDir(dir)) return;
