@@ -98,7 +98,7 @@ namespace ObbeLix.Client.Views
             }
 
             // 保存最终 draft
-            var finalPage = BuildPage(); if (finalPage != null) { finalPage.Id = _currentDraftId; await _api.SaveDraft(finalPage); }
+            var finalPage = BuildPage(); if (finalPage != null) { finalPage.Id = _currentDraftId; var (savedId, saveError) = await _api.SaveDraft(finalPage); if (savedId == null) { DarkDialog.ShowWarning($"保存失败：{saveError ?? "未知错误"}");BtnSubmitStep.IsEnabled = true;BtnSubmitStep.Content = "提交审核";BtnSubmit.IsEnabled = true; BtnSubmit.Content = "提交审核"; return; } }
             // Submit comes after the final save, so the submitted draft holds the uploaded image
             // URLs and the archive URL.
             var (ok, msg) = await _api.SubmitDraft(_currentDraftId);

@@ -336,7 +336,7 @@ namespace ObbeLix.Client.Views
                 var page = BuildPage();
                 // The draft is saved only when it has an id. Pages that have never been saved keep
                 // the new URL in the form only.
-                if (page != null && !string.IsNullOrWhiteSpace(_currentDraftId)) { page.Id = _currentDraftId; await _api.SaveDraft(page); }
+                if (page != null && !string.IsNullOrWhiteSpace(_currentDraftId)) { page.Id = _currentDraftId; var (savedId, saveError) = await _api.SaveDraft(page); if (savedId == null) { DarkDialog.ShowWarning($"保存失败：{saveError ?? "未知错误"}"); return; } }
                 DarkDialog.ShowInfo("已重新打包并上传，草稿附件已更新。");
                 UpdateNavButtons();
             } catch (Exception ex) { LblPackStatus.Text = $"❌ 打包上传失败: {ex.Message}"; }

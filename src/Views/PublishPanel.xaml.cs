@@ -137,7 +137,8 @@ public partial class PublishPanel : UserControl
             if (string.IsNullOrWhiteSpace(zipUrl)) { LblStatus.Text = $"❌ 上传失败{(string.IsNullOrWhiteSpace(zipErr) ? "" : "：" + zipErr)}"; return; }
             page.ZipFile = api.BaseUrl.TrimEnd('/') + zipUrl;
 
-            await api.SaveDraft(page);
+            var (savedId, saveError) = await api.SaveDraft(page);
+            if (savedId == null) { LblStatus.Text = $"❌ 保存失败：{saveError ?? "未知错误"}"; return; }
             var (ok, msg) = await api.SubmitDraft(id);
             if (!ok) { LblStatus.Text = $"❌ 提交失败：{msg ?? "未知错误"}"; return; }
             LblStatus.Text = "✅ 已提交审核";
