@@ -99,6 +99,45 @@ public class AftProtocolTests
     }
 
     [Fact]
+    public void RegisterCutsALongGbkNameAtACharacterBoundary()
+    {
+        // "a" and ten 中 are 21 GBK bytes: the 20-byte slot keeps nine whole characters.
+        var packet = AftPackets.Register(new AftRegisterInfo("tester", "secret", "a中中中中中中中中中中", "q", "a", "2000-01-01"));
+        var entry = AftSixBit.Decode(packet.Substring(16, 215));
+        Assert.Equal("a中中中中中中中中中", AftCrypto.Gbk.GetString(entry, 23, entry[22]));
+    }
+
+    [Fact]
+    public void LauncherGuardEndsOnlyForeignProgramsRunningInsideTheClientFolder()
+    {
+        using var d = new TestDir();
+        System.Diagnostics.Process Run(string relative)
+        {
+            var exe = d.File(relative);
+            File.Copy("/bin/sleep", exe, true);
+            return System.Diagnostics.Process.Start(exe, "30");
+        }
+        var foreign = Run("client/helper");
+        var configTool = Run("client/wooolcfg");
+        var own = Run("client/publish/launcher");
+        var sibling = Run("client2/helper");
+        try
+        {
+            var killed = AftLauncherGuard.KillForeignLaunchers(Path.Combine(d.Path, "client"));
+
+            Assert.Single(killed);
+            Assert.True(foreign.WaitForExit(3000));
+            Assert.False(configTool.HasExited);
+            Assert.False(own.HasExited);
+            Assert.False(sibling.HasExited);
+        }
+        finally
+        {
+            foreach (var p in new[] { foreign, configTool, own, sibling }) { try { p.Kill(); } catch { } }
+        }
+    }
+
+    [Fact]
     public void GostEngineWithExpandedTableMatchesThePublishedCipher()
     {
         var key = Enumerable.Range(1, 32).Select(i => (byte)(i * 7)).ToArray();
