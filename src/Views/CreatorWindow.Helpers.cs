@@ -47,7 +47,7 @@ public partial class CreatorWindow : Window
         AppendValidateLog(m, "");
     });
 
-    #region v6.4 工具栏赋值（左侧三 Tab）
+    #region 工具栏赋值（左侧三 Tab）
     private static int GetTabCount(string t, ref DraftInfoCache cache)
     {
         // A missing key or a zero or negative count reads as 0.
@@ -93,7 +93,7 @@ public partial class CreatorWindow : Window
     };
     #endregion
 
-    #region v6.1 七步向导
+    #region 向导步骤
     private class StepInfo
     {
         public Brush? CircleBg { get; set; }
@@ -110,7 +110,7 @@ public partial class CreatorWindow : Window
     }
     #endregion
 
-    #region v6.1 SignalR + 本地服务端
+    #region 引擎选择
     private void CmbEngine_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         var selected = CmbEngine.SelectedItem as string;
@@ -119,7 +119,7 @@ public partial class CreatorWindow : Window
     }
     #endregion
 
-    #region 小工具 + v6.8 功能性拒绝预检
+    #region 小工具
     private static string[] ServerProcessNames = new[]
     {
         "LoginGate","SelGate","RunGate","DBServer","M2Server","MirServer","Mir3Server",
