@@ -233,7 +233,7 @@ namespace ObbeLix.Client.Views
         {
             // The bar is visible only on step 1 with queued issues. On other steps only the text
             // is updated.
-            PanelAnalysisBar.Visibility = _currentStep == 1 && _pendingIssues.Count > 0
+            PanelAnalysisBar.Visibility = _currentStep == STEP_SELECT && _pendingIssues.Count > 0
                 ? Visibility.Visible : Visibility.Collapsed;
             PanelAnalysisBar.BorderBrush = B("StatusAmber");
             TxtAnalysisSummary.Text = text; TxtAnalysisSummary.Foreground = B("StatusAmber");
@@ -286,7 +286,7 @@ namespace ObbeLix.Client.Views
                     return;
                 AppendValidateLog("⚠ 已跳过功能测试（用户确认继续）");
             }
-            FillPackFormFromDetection(); _uploadDone = false; ShowStep(4);
+            FillPackFormFromDetection(); _uploadDone = false; ShowStep(STEP_FORM);
         }
 
         /// <summary>重置功能测试界面：已通过 → 承认通过并允许继续；未通过 → 显示「开始功能测试」按钮（不自动测）。</summary>
@@ -482,7 +482,7 @@ namespace ObbeLix.Client.Views
 
         private async void NextStep_Click(object sender, RoutedEventArgs e)
         {
-            if (_currentStep == 1)
+            if (_currentStep == STEP_SELECT)
             {
                 // Step 1 cannot advance without an existing version folder.
                 if (string.IsNullOrWhiteSpace(_versionRoot) || !Directory.Exists(_versionRoot)) return;
@@ -513,13 +513,13 @@ namespace ObbeLix.Client.Views
                     if (!await EnsureNoEngineRunningAsync()) return;
                 }
                 finally { ClearActionBusy(); }
-                ShowStep(2);
+                ShowStep(STEP_VERSION);
             }
-            else if (_currentStep == 2)
+            else if (_currentStep == STEP_VERSION)
             {
                 // 第 2 步门禁：引擎须就绪，否则不允许进入功能测试
                 if (!_versionReady) return;
-                ShowStep(3);
+                ShowStep(STEP_FUNC);
             }
             else
             {
@@ -530,7 +530,7 @@ namespace ObbeLix.Client.Views
                         return;
                     AppendValidateLog("⚠ 已跳过功能测试（用户确认继续）");
                 }
-                FillPackFormFromDetection(); _uploadDone = false; ShowStep(4);
+                FillPackFormFromDetection(); _uploadDone = false; ShowStep(STEP_FORM);
             }
         }
         #endregion

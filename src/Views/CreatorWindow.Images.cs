@@ -104,7 +104,7 @@ namespace ObbeLix.Client.Views
                 BtnDelete.Visibility = Visibility.Collapsed;
                 BtnBackToValidate.Visibility = Visibility.Collapsed;
                 BtnClearImages.IsEnabled = false;
-                ShowStep(4); // 已发布直接显示表单
+                ShowStep(STEP_FORM); // 已发布直接显示表单
             }
             else if (isEditing)
             {
@@ -113,7 +113,7 @@ namespace ObbeLix.Client.Views
                 BtnDelete.Visibility = Visibility.Visible; // 可撤回
                 BtnBackToValidate.Visibility = Visibility.Collapsed;
                 BtnClearImages.IsEnabled = false;
-                ShowStep(4);
+                ShowStep(STEP_FORM);
             }
             else
             {
@@ -124,7 +124,7 @@ namespace ObbeLix.Client.Views
                 // Validation and packed zip state from a previously opened draft is not carried
                 // into this one.
                 _validated = false; _packedZipPath = null;
-            ShowStep(4); // 恢复记录也直接显示表单
+            ShowStep(STEP_FORM); // 恢复记录也直接显示表单
                 FormTitle.Text = "📝 " + draft.Name + statusText;
                 // 恢复验证路径
                 if (!string.IsNullOrWhiteSpace(draft.DeployRoot))

@@ -14,7 +14,7 @@ public partial class CreatorWindow : Window
     private void UpdateNavButtons()
     {
         // 按步骤控制按钮可见性
-        BtnPrevStep.Visibility = _currentStep > 1 ? Visibility.Visible : Visibility.Collapsed;
+        BtnPrevStep.Visibility = _currentStep > STEP_SELECT ? Visibility.Visible : Visibility.Collapsed;
 
         // 超管专属控件（TCSDN 管理员等）
         PanelTcsdn.Visibility = IsAdminUser() ? Visibility.Visible : Visibility.Collapsed;
@@ -39,7 +39,7 @@ public partial class CreatorWindow : Window
 
         switch (_currentStep)
         {
-            case 1:
+            case STEP_SELECT:
                 // ── Step 1：选择版本目录 ──
                 bool s1HasDir = !string.IsNullOrWhiteSpace(_versionRoot)
                                 && Directory.Exists(_versionRoot)
@@ -59,7 +59,7 @@ public partial class CreatorWindow : Window
                 TxtStepInstruction.Text = s1Hint;
                 break;
 
-            case 2:
+            case STEP_VERSION:
                 // Step 2：版本验证——能把版本启动起来就算通过
                 bool s2HasDir = !string.IsNullOrWhiteSpace(_versionRoot)
                                 && Directory.Exists(_versionRoot)
@@ -84,7 +84,7 @@ public partial class CreatorWindow : Window
                 }
                 break;
 
-            case 3:
+            case STEP_FUNC:
                 // Step 3：功能测试步骤——注册登录链路自动检测（未通过也可下一步）
                 if (!_validating)
                 {
@@ -96,7 +96,7 @@ public partial class CreatorWindow : Window
                 }
                 break;
 
-            case 4:
+            case STEP_FORM:
                 // A stored path whose file no longer exists counts as no package, which brings
                 // back export or repack.
                 bool hasZip = !string.IsNullOrWhiteSpace(_packedZipPath) && File.Exists(_packedZipPath);
@@ -136,9 +136,9 @@ public partial class CreatorWindow : Window
             // Next instead.
             Button? w = _currentStep switch
             {
-                1 => BtnNextStep,
-                2 => BtnAutoStep.Visibility == Visibility.Visible ? BtnAutoStep : BtnNextStep,
-                4 => BtnExportStep,
+                STEP_SELECT => BtnNextStep,
+                STEP_VERSION => BtnAutoStep.Visibility == Visibility.Visible ? BtnAutoStep : BtnNextStep,
+                STEP_FORM => BtnExportStep,
                 _ => null
             };
             // Busy text is written only onto a visible button, so a hidden button never shows up
@@ -153,7 +153,7 @@ public partial class CreatorWindow : Window
 
     private void UpdateTitle()
     {
-        string step = _currentStep switch { 1 => "📂 [1/4] 选择版本目录", 2 => "🔍 [2/4] 版本验证（启动检测）", 3 => "🧪 [3/4] 功能测试", 4 => "📝 [4/4] 附加版本信息备忘", _ => "" };
+        string step = _currentStep switch { STEP_SELECT => "📂 [1/4] 选择版本目录", STEP_VERSION => "🔍 [2/4] 版本验证（启动检测）", STEP_FUNC => "🧪 [3/4] 功能测试", STEP_FORM => "📝 [4/4] 附加版本信息备忘", _ => "" };
         string name = !string.IsNullOrWhiteSpace(_currentDraftName) ? $" - {_currentDraftName}" : "";
         string status = "";
         if (!string.IsNullOrWhiteSpace(_currentDraftId))
@@ -175,10 +175,10 @@ public partial class CreatorWindow : Window
         {
             // Steps 1–3 take their hints from UpdateNavButtons. Any step outside 1–4 clears both
             // texts.
-            case 1: case 2: case 3:
+            case STEP_SELECT: case STEP_VERSION: case STEP_FUNC:
                 UpdateNavButtons();
                 return;
-            case 4:
+            case STEP_FORM:
                 TxtStepHint.Text = "追加版本信息备忘后，可生成 .ggmz";
                 TxtStepInstruction.Text = "";
                 return;

@@ -523,7 +523,7 @@ namespace ObbeLix.Client.Views
 
         private void BackToValidate_Click(object sender, RoutedEventArgs e)
         {
-            ShowStep(3);
+            ShowStep(STEP_FUNC);
             var n = !string.IsNullOrWhiteSpace(_currentDraftName) ? " - " + _currentDraftName : "";
             FormTitle.Text = "🧪 功能测试" + n;
         }

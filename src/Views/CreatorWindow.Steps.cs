@@ -345,7 +345,7 @@ public partial class CreatorWindow : Window
         PanelPackStatus.Visibility = Visibility.Collapsed;
 
         // 部署/发布按钮仅在第4步显示
-        if (step != 4)
+        if (step != STEP_FORM)
         {
             BtnDeployNow.Visibility = Visibility.Collapsed;
             BtnPublishNow.Visibility = Visibility.Collapsed;
@@ -354,24 +354,24 @@ public partial class CreatorWindow : Window
         // A step outside 1–4 leaves every main panel hidden.
         switch (step)
         {
-            case 1:
-            case 2:
-            case 3:
+            case STEP_SELECT:
+            case STEP_VERSION:
+            case STEP_FUNC:
                 PanelValidateGrid.Visibility = Visibility.Visible;
                 PanelPathRow.Visibility = Visibility.Visible;
-                PathRowGrid.Visibility = step == 1 ? Visibility.Visible : Visibility.Collapsed;
-                TxtPathReadonly.Visibility = step == 1 ? Visibility.Collapsed : Visibility.Visible;
+                PathRowGrid.Visibility = step == STEP_SELECT ? Visibility.Visible : Visibility.Collapsed;
+                TxtPathReadonly.Visibility = step == STEP_SELECT ? Visibility.Collapsed : Visibility.Visible;
                 TxtPathReadonly.Text = "版本路径：" + _versionRoot;
                 // The analysis bar appears only on step 1, and only while issues are pending.
-                PanelAnalysisBar.Visibility = step == 1 && _pendingIssues.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
-                PanelServerControl.Visibility = step >= 2 ? Visibility.Visible : Visibility.Collapsed;
+                PanelAnalysisBar.Visibility = step == STEP_SELECT && _pendingIssues.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+                PanelServerControl.Visibility = step >= STEP_VERSION ? Visibility.Visible : Visibility.Collapsed;
                 // 功能测试面板：仅第3步显示
-                FuncTestPanel.Visibility = step == 3 ? Visibility.Visible : Visibility.Collapsed;
+                FuncTestPanel.Visibility = step == STEP_FUNC ? Visibility.Visible : Visibility.Collapsed;
                 // The function test UI is reset every time step 3 is entered, so earlier results
                 // are not shown again.
-                if (step == 3) ResetFuncTestUi();
+                if (step == STEP_FUNC) ResetFuncTestUi();
                 break;
-            case 4:
+            case STEP_FORM:
                 PanelFormGrid.Visibility = Visibility.Visible;
                 PanelPackStatus.Visibility = Visibility.Visible;
                 break;
@@ -393,7 +393,7 @@ public partial class CreatorWindow : Window
         BasicInfoChips.Children.Clear();
         bool hasPath = !string.IsNullOrWhiteSpace(_versionRoot) && Directory.Exists(_versionRoot);
         // The detection panel is shown only on step 1 with an existing version folder.
-        PanelBasicInfo.Visibility = hasPath && _currentStep == 1 ? Visibility.Visible : Visibility.Collapsed;
+        PanelBasicInfo.Visibility = hasPath && _currentStep == STEP_SELECT ? Visibility.Visible : Visibility.Collapsed;
         if (!hasPath)
         {
             TxtBasicDiagnosis.Text = "选择版本目录后，这里会显示引擎类型与各网关/服务目录的检测结果。";
@@ -401,7 +401,7 @@ public partial class CreatorWindow : Window
             return;
         }
         // Off step 1 this returns before Resolve, so no version scan or engine comparison runs.
-        if (_currentStep != 1) { PanelEngineAdvice.Visibility = Visibility.Collapsed; return; }
+        if (_currentStep != STEP_SELECT) { PanelEngineAdvice.Visibility = Visibility.Collapsed; return; }
 
         var instances = ServerController.Resolve(_versionRoot);
         var engine = ServerController.IdentifyEngineName(_versionRoot);
@@ -443,7 +443,7 @@ public partial class CreatorWindow : Window
 
     private async Task UpdateEngineAdviceAsync(string? engineOverride = null)
     {
-        if (_currentStep != 1 || string.IsNullOrWhiteSpace(_versionRoot)) return;
+        if (_currentStep != STEP_SELECT || string.IsNullOrWhiteSpace(_versionRoot)) return;
         var engine = engineOverride ?? ServerController.IdentifyEngineName(_versionRoot);
         var packKey = ServerController.PackKey(engine);
         // The old result is cleared before any early return or await. An unknown engine or a

@@ -209,9 +209,9 @@ public partial class CreatorWindow : Window
         switch (_currentStep)
         {
             // Steps 1 and 5 have no back action here.
-            case 2: ShowStep(1); break;
-            case 3: ShowStep(2); break;
-            case 4: ShowStep(3); break;
+            case STEP_VERSION: ShowStep(STEP_SELECT); break;
+            case STEP_FUNC: ShowStep(STEP_VERSION); break;
+            case STEP_FORM: ShowStep(STEP_FUNC); break;
         }
     }
 
@@ -615,7 +615,7 @@ public partial class CreatorWindow : Window
                     _packedZipPath = outputPath;
                     LblPackStatus.Text = $"✅ 验证通过 · 原生动态链接已生成 · 引擎已关闭";
                     ClearActionBusy();
-                    ShowStep(4); // 留在第 4 步：显示「立即部署」「发布」
+                    ShowStep(STEP_FORM); // 留在第 4 步：显示「立即部署」「发布」
                 });
             }
             catch (Exception ex)

@@ -32,7 +32,7 @@ namespace ObbeLix.Client.Views
         private bool _uploadDone;
 
         // 步骤式向导：1=选路径 2=确认版本 3=功能测试 4=完善信息
-        private int _currentStep = 1;
+        private int _currentStep = STEP_SELECT;
         private const int STEP_SELECT = 1, STEP_VERSION = 2, STEP_FUNC = 3, STEP_FORM = 4;
 
         // 每步左侧导航信息
@@ -157,7 +157,7 @@ namespace ObbeLix.Client.Views
             // Steps are reset before showing step 1, so stale pass flags from a previous version
             // are not displayed.
             ResetSteps();
-            ShowStep(1);
+            ShowStep(STEP_SELECT);
             ShowBasicInfo();
             UpdateNavButtons();
             // Analysis only runs when a valid deployRoot was applied above.
@@ -186,7 +186,7 @@ namespace ObbeLix.Client.Views
 
             // 步骤向导：构建进度点
             InitStepIndicator();
-            ShowStep(1);
+            ShowStep(STEP_SELECT);
 
 
             ClampToWorkArea();
