@@ -94,7 +94,7 @@ namespace ObbeLix.Client.Views
 
             // This is true for any item with a non-blank Id, whatever its status. The post ID
             // comes from the saved import records, which are reloaded on every refresh.
-            if ((int)item.Status >= (int)ImportItemStatus.ResourcesDownloaded ||
+            if (item.Status >= ImportItemStatus.ResourcesDownloaded ||
                 !string.IsNullOrWhiteSpace(item.Version.Id))
             {
                 var records = SettingsHelper.Load().ImportedVersionRecords;
@@ -135,7 +135,7 @@ namespace ObbeLix.Client.Views
 
             // Test rows are only filled once the item reached Tested or has a summary. Otherwise
             // they keep the hourglass left by ResetTestIcons.
-            if ((int)item.Status >= (int)ImportItemStatus.Tested ||
+            if (item.Status >= ImportItemStatus.Tested ||
                 !string.IsNullOrWhiteSpace(item.TestSummary))
             {
                 if (item.TestHasPatch)
