@@ -26,8 +26,8 @@ namespace ObbeLix.Client.Views
                 // Rows with a blank value or the "(未配置)" placeholder are dropped. Any failure
                 // gives an empty list, so callers never see an exception.
                 return AdminFileGenerator.Detect(root).Commands
-                    .Where(c => !string.IsNullOrWhiteSpace(c.Item2) && c.Item2 != "(未配置)")
-                    .Select(c => new VersionCommand { Label = c.Item1, Value = c.Item2 }).ToList();
+                    .Where(c => !string.IsNullOrWhiteSpace(c.Value) && c.Value != AdminFileGenerator.NotSet)
+                    .Select(c => new VersionCommand { Label = c.Label, Value = c.Value }).ToList();
             } catch { return new List<VersionCommand>(); }
         }
 

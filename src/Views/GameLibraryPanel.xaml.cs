@@ -391,7 +391,7 @@ public partial class GameLibraryPanel : UserControl
         }
         // 封面保存为 PNG 独立文件
         if (info?.Images is { Count: > 0 })
-            entry.ThumbFile = SaveThumb(full, info.Images[0].Item2);
+            entry.ThumbFile = SaveThumb(full, info.Images[0].Data);
         return entry;
     }
 
