@@ -610,8 +610,7 @@ public class ApiService : IDisposable
         }
         // Every failure returns an empty list, which looks the same as a successful upload that
         // produced no URLs.
-        var empty = new List<string>();
-        return empty;
+        return new List<string>();
     }
 
     /// <summary>购买荣誉点购买年鉴联机页（消耗玩家积分）</summary>

@@ -31,8 +31,7 @@ public partial class CreatorWindow
         ProgressDialog? progressWin = null;
 
         if (interactive) {
-            var win = new ProgressDialog("正在自动修复") { Owner = this };
-            progressWin = win;
+            progressWin = new ProgressDialog("正在自动修复") { Owner = this };
             progressWin.SetStatus($"共 {queue.Count} 项问题");
             progressWin.Show();
             IsEnabled = false;   // 修复期间锁定 UI，防止绑定刷新覆盖按钮状态

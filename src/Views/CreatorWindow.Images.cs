@@ -136,11 +136,10 @@ namespace ObbeLix.Client.Views
 
             // API 加载完整数据
             var seq = ++_draftLoadSeq;
-            var mySeq = seq;
             try
             {
                 var detail = await _api.GetDraft(draft.Id);
-                if (mySeq != _draftLoadSeq) return;
+                if (seq != _draftLoadSeq) return;
                 // A null reply, or one for a different id, leaves the values already filled in
                 // from the local draft.
                 if (detail == null || detail.Id != draft.Id) return;
@@ -417,8 +416,7 @@ namespace ObbeLix.Client.Views
 
                 try
                 {
-                    var http = ObbeniaHttp;
-                    var bytes = await http.GetByteArrayAsync(full);
+                    var bytes = await ObbeniaHttp.GetByteArrayAsync(full);
                     await File.WriteAllBytesAsync(dest, bytes);
                     result.Add(dest);
                 }

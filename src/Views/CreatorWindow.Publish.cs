@@ -49,12 +49,9 @@ namespace ObbeLix.Client.Views
             // returns without a message.
             if (string.IsNullOrWhiteSpace(_api.Token)) { EnsureLogin(); if (string.IsNullOrWhiteSpace(_api.Token)) return; }
 
-            var btn = BtnExportStep;
-            var btnDeploy = BtnDeployNow;
-            var btnPublish = BtnPublishNow;
-            btn.IsEnabled = false;
-            btnDeploy.Visibility = Visibility.Collapsed;
-            btnPublish.Visibility = Visibility.Collapsed;
+            BtnExportStep.IsEnabled = false;
+            BtnDeployNow.Visibility = Visibility.Collapsed;
+            BtnPublishNow.Visibility = Visibility.Collapsed;
             PackProgress.Visibility = Visibility.Visible;
             LblPackStatus.Text = "正在获取下载地址...";
             PackProgress.IsIndeterminate = true;
@@ -118,7 +115,7 @@ namespace ObbeLix.Client.Views
                 DarkDialog.ShowInfo($"版本文件已下载到：\n\n{save.FileName}");
             }
             catch (Exception ex) { LblPackStatus.Text = $"❌ 下载失败: {ex.Message}"; }
-            finally { btn.IsEnabled = true; PackProgress.Visibility = Visibility.Collapsed; }
+            finally { BtnExportStep.IsEnabled = true; PackProgress.Visibility = Visibility.Collapsed; }
         }
 
         /// <summary>

@@ -375,8 +375,7 @@ namespace ObbeLix.Client.Views
                     DarkDialog.ShowWarning("部署失败：" + error, "无法重新打包");
                     return "";
                 }
-                var s = settings;
-                s.DeployedVersions ??= new List<DeployedVersionEntry>();
+                settings.DeployedVersions ??= new List<DeployedVersionEntry>();
                 // Any earlier entry with the same PageId is removed first, so the settings keep
                 // one record per id.
                 settings.DeployedVersions.RemoveAll(d => string.Equals(d.PageId, id, StringComparison.OrdinalIgnoreCase));
