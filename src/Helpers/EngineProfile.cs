@@ -205,14 +205,14 @@ public class EngineProfile
         // bytes stay zero.
         BitConverter.GetBytes((ushort)2002).CopyTo(head, 4);
 
-        // denomuell (1..9) —— 由当前秒数算出
-        var denomuell = (byte)((DateTime.Now.Second % 9) + 1);
+        // checkByte (1..9) —— 由当前秒数算出
+        var checkByte = (byte)((DateTime.Now.Second % 9) + 1);
 
         // 输出 ASCII：'#' + d0 + Encoded(head) + Encoded(body) + Encoded(addUser) + '!'
-        var sb = $"#{denomuell}{Encode(head)}{Encode(body)}{Encode(addUser)}!";
+        var frame = $"#{checkByte}{Encode(head)}{Encode(body)}{Encode(addUser)}!";
         // Every encoded character falls in 59..122, so ASCII loses nothing. For Default the packet
         // is 1 + 1 + 16 + 202 + 135 + 1 = 356 bytes.
-        return Encoding.ASCII.GetBytes(sb);
+        return Encoding.ASCII.GetBytes(frame);
     }
 
     /// <summary>Delphi 字符串字段写入 [len][bytes...][pad]，总长 len(1)+Max。</summary>

@@ -89,14 +89,14 @@ namespace ObbeLix.Client.Helpers
             TcpClient? preClient, EngineProfile? profile,
             Action<string>? onStatus = null)
         {
-            var profile_ = profile ?? EngineProfile.Default;
-            Log($"[注册] 账号={account} 引擎={profile_.DisplayName}");
+            var engineProfile = profile ?? EngineProfile.Default;
+            Log($"[注册] 账号={account} 引擎={engineProfile.DisplayName}");
 
             byte[] packet;
             try
             {
                 // A build failure returns an ERROR string before any connection is opened.
-                packet = profile_.BuildRegisterPacket(
+                packet = engineProfile.BuildRegisterPacket(
                     account, password, userName, "00000000000000",
                     quiz1, answer1, quiz2, answer2, birthDay);
             }

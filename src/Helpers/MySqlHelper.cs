@@ -279,8 +279,8 @@ internal static class MySqlHelper
             return false;
         }
 
-        var btin = Path.GetDirectoryName(Path.GetDirectoryName(mysqld)!)!;
-        var dataDir = Path.Combine(btin, "data");
+        var baseDir = Path.GetDirectoryName(Path.GetDirectoryName(mysqld)!)!;
+        var dataDir = Path.Combine(baseDir, "data");
         if (!Directory.Exists(dataDir))
         {
             // 备份解包后 data 可能落在 MySQL 目录之外（例如与 MySQL 同级）；搜索真实数据目录。
@@ -289,7 +289,7 @@ internal static class MySqlHelper
         }
         if (!Directory.Exists(dataDir)) { log?.Invoke("⚠ MySQL 数据目录不存在: " + dataDir); return false; }
 
-        var myIni = Path.Combine(btin, "my.ini");
+        var myIni = Path.Combine(baseDir, "my.ini");
         string defaults;
         if (File.Exists(myIni))
         {
@@ -297,12 +297,12 @@ internal static class MySqlHelper
         }
         else
         {
-            defaults = Path.Combine(btin, "dorrolix-my.ini");
+            defaults = Path.Combine(baseDir, "dorrolix-my.ini");
             try
             {
                 File.WriteAllText(defaults,
                     "[mysqld]\r\n" +
-                    "basedir=" + btin.Replace('\\', '/') + "\r\n" +
+                    "basedir=" + baseDir.Replace('\\', '/') + "\r\n" +
                     "datadir=" + dataDir.Replace('\\', '/') + "\r\n" +
                     "port=" + port + "\r\n" +
                     "skip-name-resolve\r\n" +
@@ -319,7 +319,7 @@ internal static class MySqlHelper
             {
                 FileName = mysqld,
                 Arguments = $"--defaults-file=\"{defaults}\" --datadir=\"{dataDir}\" --port={port}",
-                WorkingDirectory = btin,
+                WorkingDirectory = baseDir,
                 UseShellExecute = false,
                 CreateNoWindow = true,
                 RedirectStandardOutput = true,

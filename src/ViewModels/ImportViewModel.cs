@@ -1221,13 +1221,13 @@ namespace ObbeLix.Client.ViewModels
 
                     // ===== Step 2: Record draft ID =====
                     var currentSettings = SettingsHelper.Load().ImportedVersionRecords;
-                    var existing2 = currentSettings?.FirstOrDefault(r => r.Id == item.Version.Id);
+                    var importedRecord = currentSettings?.FirstOrDefault(r => r.Id == item.Version.Id);
                     // The draft id is recorded only when an imported record already exists. PostId
                     // is cleared so the reuse check above picks this draft next time.
-                    if (existing2 != null)
+                    if (importedRecord != null)
                     {
-                        existing2.DraftId = draftId;
-                        existing2.PostId = "";
+                        importedRecord.DraftId = draftId;
+                        importedRecord.PostId = "";
                         SettingsHelper.Save();
                     }
 

@@ -147,14 +147,14 @@ namespace ObbeLix.Client.Views
                 // 不是有效 A3DB → 从 *.DB（DBC2000 源）自动转换替换
                 int sum = 0;
                 // 只调一次 Counts（查找 DB 文件 + 打开 SQLite），避免重复调用导致磁盘/IO 负载翻倍
-                var qcounts = aftDb != null ? A3DbImporter.Counts(_versionRoot) : new System.Collections.Generic.Dictionary<string, int>();
+                var tableCounts = aftDb != null ? A3DbImporter.Counts(_versionRoot) : new System.Collections.Generic.Dictionary<string, int>();
                 // A missing table counts as zero rows, so an absent or empty-schema A3DB fails the
                 // Monster/StdItems test.
-                int Q(string table) => qcounts.TryGetValue(table, out var n) ? n : 0;
-                sum = qcounts.Values.Where(v => v > 0).Sum();
+                int RowCount(string table) => tableCounts.TryGetValue(table, out var n) ? n : 0;
+                sum = tableCounts.Values.Where(v => v > 0).Sum();
                 // Only Monster and StdItems decide validity. The other tables feed only the logged
                 // total.
-                bool dbOk = Q("Monster") > 0 && Q("StdItems") > 0;
+                bool dbOk = RowCount("Monster") > 0 && RowCount("StdItems") > 0;
                 if (!dbOk)
                     issues.Add((
                         $"AFT3 数据库不完善（{(aftDb == null ? "未找到 A3DB.db" : "A3DB.db 只有空结构")}）：转换数据库并替换为 DORROLIX AFT 组件",

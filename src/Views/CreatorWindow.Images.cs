@@ -427,11 +427,11 @@ namespace ObbeLix.Client.Views
                     // "D:\res\gm\a\b.jpg". With no root, or no such file, the image is skipped.
                     try
                     {
-                        var flat = SettingsHelper.Current.ImportResourceRoot?.TrimEnd('\\') ?? "";
-                        if (string.IsNullOrWhiteSpace(flat)) continue;
+                        var resourceRoot = SettingsHelper.Current.ImportResourceRoot?.TrimEnd('\\') ?? "";
+                        if (string.IsNullOrWhiteSpace(resourceRoot)) continue;
                         var rel = raw.StartsWith("http", StringComparison.OrdinalIgnoreCase)
                             ? new Uri(raw).AbsolutePath : raw;
-                        var src = Path.Combine(flat, rel.TrimStart('/').Replace('/', '\\'));
+                        var src = Path.Combine(resourceRoot, rel.TrimStart('/').Replace('/', '\\'));
                         if (!File.Exists(src)) continue;
                         await using var s = File.OpenRead(src);
                         await using var d = File.Create(dest);

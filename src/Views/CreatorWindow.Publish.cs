@@ -565,10 +565,10 @@ namespace ObbeLix.Client.Views
             // Process and WMI enumeration run off the UI thread.
             var running = await Task.Run(() => IsServerRunningUnder(root));
             if (running) { AppendValidateLog($"✅ 检测到服务端正在运行：{root}"); return; }
-            var gc = FindGameCenter(root);
-            if (gc == null) { AppendValidateLog("⚠ 服务端未启动，且目录下未找到 GameCenter.exe"); return; }
-            var exePath = Path.Combine(root, gc);
-            AppendValidateLog($"⏳ 服务端未启动，正在启动 {gc} …");
+            var gameCenter = FindGameCenter(root);
+            if (gameCenter == null) { AppendValidateLog("⚠ 服务端未启动，且目录下未找到 GameCenter.exe"); return; }
+            var exePath = Path.Combine(root, gameCenter);
+            AppendValidateLog($"⏳ 服务端未启动，正在启动 {gameCenter} …");
             try
             {
                 // The working directory is the exe's own folder, which differs from root when the

@@ -954,18 +954,18 @@ namespace ObbeLix.Client.Views
             }
 
             // 服务端目录的 dorrolix.config 里记录的 client_dir（可为相对路径）能解析时优先使用。
-            var pathSvPath = _vm.SvDetectedPath;
-            if (!string.IsNullOrWhiteSpace(pathSvPath))
+            var detectedPath = _vm.SvDetectedPath;
+            if (!string.IsNullOrWhiteSpace(detectedPath))
             {
-                var rawCfg = Path.Combine(pathSvPath, "dorrolix.config");
-                if (File.Exists(rawCfg))
+                var configPath = Path.Combine(detectedPath, "dorrolix.config");
+                if (File.Exists(configPath))
                 {
                     try
                     {
-                        var cfg = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(rawCfg));
+                        var cfg = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(configPath));
                         if (cfg != null && cfg.TryGetValue("client_dir", out var cd) && !string.IsNullOrWhiteSpace(cd))
                         {
-                            var cdFull = cd.StartsWith("\\\\") || (cd.Length >= 2 && cd[1] == ':') ? cd : Path.Combine(pathSvPath, cd);
+                            var cdFull = cd.StartsWith("\\\\") || (cd.Length >= 2 && cd[1] == ':') ? cd : Path.Combine(detectedPath, cd);
                             var resolved = Helpers.ClientPathResolver.Resolve(cdFull);
                             if (resolved != null) { gameFolder = resolved; pickedLabel = "版本附带客户端"; pickedRaw = cdFull; }
                         }

@@ -272,13 +272,13 @@ namespace ObbeLix.Client.Views
             var goldBg = B("StatusGold");
             var selectedFg = B("SelectedFg");
             var inputBg = B("InputBg");
-            var disabledFg = B("TextHeading");
+            var unselectedFg = B("TextHeading");
             foreach (var chip in _tagChips)
             {
                 if (chip.Tag is not string tag) continue;
                 var on = selected.Contains(tag, StringComparer.OrdinalIgnoreCase);
                 chip.Background = on ? goldBg : inputBg;
-                chip.Foreground = on ? selectedFg : disabledFg;
+                chip.Foreground = on ? selectedFg : unselectedFg;
                 chip.BorderThickness = new Thickness(1);
                 chip.BorderBrush = on ? goldBg : B("BorderColor");
             }

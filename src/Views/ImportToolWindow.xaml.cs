@@ -786,9 +786,9 @@ namespace ObbeLix.Client.Views
                     {
                         var rel = Path.GetRelativePath(selectedPath, file);
                         var destPath = Path.Combine(destDir, rel);
-                        var dir2 = Path.GetDirectoryName(destPath);
-                        if (!string.IsNullOrWhiteSpace(dir2) && !Directory.Exists(dir2))
-                            Directory.CreateDirectory(dir2);
+                        var destFileDir = Path.GetDirectoryName(destPath);
+                        if (!string.IsNullOrWhiteSpace(destFileDir) && !Directory.Exists(destFileDir))
+                            Directory.CreateDirectory(destFileDir);
                         File.Copy(file, destPath, overwrite: true);
                     }
                     _vm.AppendLog("  ✅ 已复制补丁: 补丁/Data");

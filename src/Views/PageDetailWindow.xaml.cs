@@ -28,7 +28,7 @@ namespace ObbeLix.Client.Views
         private readonly List<string> _fullPaths = new();
         private CancellationTokenSource? _previewCts;
         private int _currentIndex;
-        private bool _got;
+        private bool _owned;
         /// <summary>
         /// Set only to a file that existed when it was recorded; deploy reads it.
         /// </summary>
@@ -112,7 +112,7 @@ namespace ObbeLix.Client.Views
             }
             BtnGet.Content = page.Price > 0 ? (loggedIn ? $"{page.Price:N0} 贡献点购买" : "登录后购买") : "免 费 获 取";
 
-            _got = false;
+            _owned = false;
             PanelResources.Visibility = Visibility.Collapsed;
             ApplyZipAvailability();
 
@@ -290,7 +290,7 @@ namespace ObbeLix.Client.Views
                 var purchased = await _api.GetPurchasedPages();
                 if (purchased.Contains(_page.Id))
                 {
-                    _got = true;
+                    _owned = true;
                     BtnGet.Cursor = System.Windows.Input.Cursors.Arrow;
                     SetGetPanelVisible(false);
                     PanelResources.Visibility = Visibility.Visible;
@@ -599,7 +599,7 @@ namespace ObbeLix.Client.Views
         {
             // Once the version is owned, further clicks do nothing, so the purchase cannot be sent
             // twice.
-            if (_got) return;
+            if (_owned) return;
             BtnGet.Cursor = System.Windows.Input.Cursors.Arrow;
 
             var token = SettingsHelper.Load().AuthToken;
@@ -634,7 +634,7 @@ namespace ObbeLix.Client.Views
             }
 
             AppendLog(cost > 0 ? $"✅ 已购买，消耗 {cost:N0} 贡献点" : "✅ 版本已获取，可下载");
-            _got = true;
+            _owned = true;
             SetGetPanelVisible(false);
             PanelResources.Visibility = Visibility.Visible;
             _ = LoadFastFreeRemaining();

@@ -1233,11 +1233,11 @@ namespace ObbeLix.Client.Views
                 }
 
                 // Only components that started are monitored. Failed ones are not auto-restarted.
-                var ok = chosen.Where(c => !failed.Any(f => f.Def.Key == c.Def.Key)).ToList();
-                if (ok.Count > 0)
+                var started = chosen.Where(c => !failed.Any(f => f.Def.Key == c.Def.Key)).ToList();
+                if (started.Count > 0)
                 {
                     _monitoring = true;
-                    _monitored = ok;
+                    _monitored = started;
                     // A fresh start begins every component with a zero restart count.
                     _restartCount.Clear();
                     StartTimer();
@@ -1247,7 +1247,7 @@ namespace ObbeLix.Client.Views
                 if (failed.Count > 0)
                 {
                     string badNames = string.Join("、", failed.Select(f => f.Display));
-                    TxtStatus.Text = "⚠ " + failed.Count + " 个组件未启动成功：" + badNames + (ok.Count > 0 ? " · 其余 " + ok.Count + " 个监控中" : "");
+                    TxtStatus.Text = "⚠ " + failed.Count + " 个组件未启动成功：" + badNames + (started.Count > 0 ? " · 其余 " + started.Count + " 个监控中" : "");
                     if (interactive)
                         DarkDialog.ShowWarning("以下组件未启动成功：\n" + badNames + "\n\n可能缺少核心文件（引擎的 Envir/Data 等），或配置有误。\n请检查后重试。");
                 }
