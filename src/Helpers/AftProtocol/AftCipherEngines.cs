@@ -26,25 +26,25 @@ internal sealed class GostBlockCipher : IBlockCipher
 
     public void EncryptBlock(ReadOnlySpan<byte> input, Span<byte> output)
     {
-        uint raw = BinaryPrimitives.ReadUInt32LittleEndian(input);
-        uint value = BinaryPrimitives.ReadUInt32LittleEndian(input[4..]);
+        uint n1 = BinaryPrimitives.ReadUInt32LittleEndian(input);
+        uint n2 = BinaryPrimitives.ReadUInt32LittleEndian(input[4..]);
 
         // Three passes use key words 0 to 7, then one pass uses 7 down to 0, for 32 rounds in all.
         for (int roundGroup = 0; roundGroup < 3; roundGroup++)
         {
-            value ^= F(raw + _key[0]); raw ^= F(value + _key[1]);
-            value ^= F(raw + _key[2]); raw ^= F(value + _key[3]);
-            value ^= F(raw + _key[4]); raw ^= F(value + _key[5]);
-            value ^= F(raw + _key[6]); raw ^= F(value + _key[7]);
+            n2 ^= F(n1 + _key[0]); n1 ^= F(n2 + _key[1]);
+            n2 ^= F(n1 + _key[2]); n1 ^= F(n2 + _key[3]);
+            n2 ^= F(n1 + _key[4]); n1 ^= F(n2 + _key[5]);
+            n2 ^= F(n1 + _key[6]); n1 ^= F(n2 + _key[7]);
         }
-        value ^= F(raw + _key[7]); raw ^= F(value + _key[6]);
-        value ^= F(raw + _key[5]); raw ^= F(value + _key[4]);
-        value ^= F(raw + _key[3]); raw ^= F(value + _key[2]);
-        value ^= F(raw + _key[1]); raw ^= F(value + _key[0]);
+        n2 ^= F(n1 + _key[7]); n1 ^= F(n2 + _key[6]);
+        n2 ^= F(n1 + _key[5]); n1 ^= F(n2 + _key[4]);
+        n2 ^= F(n1 + _key[3]); n1 ^= F(n2 + _key[2]);
+        n2 ^= F(n1 + _key[1]); n1 ^= F(n2 + _key[0]);
 
-        // value, read from bytes 4 to 7, is written first and raw second.
-        BinaryPrimitives.WriteUInt32LittleEndian(output, value);
-        BinaryPrimitives.WriteUInt32LittleEndian(output[4..], raw);
+        // n2, read from bytes 4 to 7, is written first and n1 second.
+        BinaryPrimitives.WriteUInt32LittleEndian(output, n2);
+        BinaryPrimitives.WriteUInt32LittleEndian(output[4..], n1);
     }
 
     private readonly uint[] _key = new uint[8];
@@ -52,9 +52,9 @@ internal sealed class GostBlockCipher : IBlockCipher
     private static uint F(uint x)
     {
         var s = AftCipherTables.GostSTable;
-        // The unsigned shift keeps the top index within 0 to 255 without a mask. The other three
-        // bytes are masked.
-        return s[3,(int)x>>>24] ^ s[2,(int)x>>>16&255] ^ s[1,(int)x>>>8&255] ^ s[0,(int)x&255];
+        // The shift keeps the top index within 0 to 255 without a mask. The other three bytes are
+        // masked.
+        return s[3, x >> 24] ^ s[2, x >> 16 & 255] ^ s[1, x >> 8 & 255] ^ s[0, x & 255];
     }
 }
 
