@@ -56,14 +56,14 @@ public partial class CreatorWindow : Window
     }
 
     /// <summary>路径是否位于 prefix 目录下</summary>
-    internal static bool IsPackedVersionDir(string? exe, string prefix)
+    internal static bool IsUnderPrefix(string? path, string prefix)
     {
-        if (string.IsNullOrWhiteSpace(exe)) return false;
+        if (string.IsNullOrWhiteSpace(path)) return false;
         try
         {
             // Relative paths resolve against the current directory first, and the prefix match
             // ignores case; paths that cannot be resolved throw and count as outside.
-            return Path.GetFullPath(exe).StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
+            return Path.GetFullPath(path).StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
         }
         catch { return false; }
     }
