@@ -737,20 +737,20 @@ namespace ObbeLix.Client.Views
                 TxtDetect.Text = "⚠ 缺失: " + string.Join("、", p.Missing);
                 TxtDetect.Foreground = (System.Windows.Media.Brush)FindResource("StatusAmber");
             }
-            var dsb = new System.Text.StringBuilder();
-            dsb.AppendLine("引擎exe: " + p.EngineExe);
-            if (!string.IsNullOrWhiteSpace(p.EngineDesc)) dsb.AppendLine("说明: " + p.EngineDesc);
+            var detail = new System.Text.StringBuilder();
+            detail.AppendLine("引擎exe: " + p.EngineExe);
+            if (!string.IsNullOrWhiteSpace(p.EngineDesc)) detail.AppendLine("说明: " + p.EngineDesc);
             // Bytes to MB with two decimals. 5,242,880 bytes shows as "5.00 MB".
-            if (p.EngineSize > 0) dsb.AppendLine("大小: " + (p.EngineSize / 1024.0 / 1024.0).ToString("F2") + " MB");
-            dsb.AppendLine();
+            if (p.EngineSize > 0) detail.AppendLine("大小: " + (p.EngineSize / 1024.0 / 1024.0).ToString("F2") + " MB");
+            detail.AppendLine();
             foreach (var c in p.Components)
-                dsb.AppendLine((c.Exists ? "✅" : "❌") + " " + c.ExePath);
+                detail.AppendLine((c.Exists ? "✅" : "❌") + " " + c.ExePath);
             if (p.Notes.Count > 0)
             {
-                dsb.AppendLine();
-                foreach (var n in p.Notes) dsb.AppendLine("· " + n);
+                detail.AppendLine();
+                foreach (var n in p.Notes) detail.AppendLine("· " + n);
             }
-            TxtDetail.Text = dsb.ToString();
+            TxtDetail.Text = detail.ToString();
         }
 
         private void ToggleDetect_Click(object sender, RoutedEventArgs e)
