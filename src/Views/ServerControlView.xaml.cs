@@ -1035,7 +1035,9 @@ namespace ObbeLix.Client.Views
 
         private async Task RunStartAllAsync(bool interactive = true)
         {
-            if (_busy || _starting || _insts.Count == 0) return;
+            // The busy and empty checks stay in the core; this flag keeps a second start out
+            // while the first still awaits its pre-start steps.
+            if (_starting) return;
             _starting = true;
             try { await RunStartAllCoreAsync(interactive); }
             finally { _starting = false; }
