@@ -280,20 +280,29 @@ namespace ObbeLix.Client.Views
                 LblPatchStatus.Visibility = Visibility.Visible;
                 LblPatchStatus.Text = $"正在复制补丁... 0 / {fileCount}";
                 int done = 0;
-                await Task.Run(() =>
+                try
                 {
-                    foreach (var srcFile in Directory.GetFiles(patchData, "*", SearchOption.AllDirectories))
+                    await Task.Run(() =>
                     {
-                        var rel = Path.GetRelativePath(patchData, srcFile);
-                        var dest = Path.Combine(testClientData, rel);
-                        var destDir = Path.GetDirectoryName(dest);
-                        if (!string.IsNullOrWhiteSpace(destDir) && !Directory.Exists(destDir))
-                            Directory.CreateDirectory(destDir);
-                        File.Copy(srcFile, dest, true);
-                        int current = Interlocked.Increment(ref done);
-                        Dispatcher.Invoke(() => LblPatchStatus.Text = $"正在复制补丁... {current} / {fileCount}");
-                    }
-                });
+                        foreach (var srcFile in Directory.GetFiles(patchData, "*", SearchOption.AllDirectories))
+                        {
+                            var rel = Path.GetRelativePath(patchData, srcFile);
+                            var dest = Path.Combine(testClientData, rel);
+                            var destDir = Path.GetDirectoryName(dest);
+                            if (!string.IsNullOrWhiteSpace(destDir) && !Directory.Exists(destDir))
+                                Directory.CreateDirectory(destDir);
+                            File.Copy(srcFile, dest, true);
+                            int current = Interlocked.Increment(ref done);
+                            Dispatcher.Invoke(() => LblPatchStatus.Text = $"正在复制补丁... {current} / {fileCount}");
+                        }
+                    });
+                }
+                catch (Exception ex)
+                {
+                    LblPatchStatus.Text = $"❌ 补丁安装失败（已复制 {done} / {fileCount}）";
+                    DarkDialog.ShowWarning($"补丁安装失败: {ex.Message}");
+                    return;
+                }
                 LblPatchStatus.Text = $"✅ 已经将补丁文件 {fileCount} 个安装完成。";
                 return;
             }
