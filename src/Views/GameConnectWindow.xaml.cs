@@ -474,6 +474,12 @@ namespace ObbeLix.Client.Views
                     await Task.Delay(400);
                     progress.Close();
                 }
+                catch (Exception ex)
+                {
+                    progress.Close();
+                    DarkDialog.ShowWarning($"登录器文件安装失败: {ex.Message}");
+                    return;
+                }
                 finally { IsEnabled = true; }
                 DarkDialog.ShowInfo($"已安装 {copied} 个文件到客户端目录。");
             }
