@@ -842,19 +842,21 @@ namespace ObbeLix.Client.Views
             if (string.IsNullOrWhiteSpace(pass)) { DarkDialog.ShowWarning("请输入密码"); return; }
             if (pass != pass2) { DarkDialog.ShowWarning("两次输入的密码不一致"); return; }
 
-            // 其余注册字段使用固定默认值。
+            // 名字和出生日期使用固定默认值；密保问题与答案随机生成，外人无从得知。
             BtnRegister.IsEnabled = false;
             try
             {
+                string RandomToken() => RandomNumberGenerator.GetString("ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789", 3);
+                var (q1, a1, q2, a2) = (RandomToken(), RandomToken(), RandomToken(), RandomToken());
                 var (result, err) = await _vm.RegisterUser(user, pass,
-                    "玩家", "123", "123", "123", "123", "1980/01/01");
+                    "玩家", q1, a1, q2, a2, "1980/01/01");
 
                 if (result != null)
                 {
                     // 记下注册时填写的名字/密保/出生日期
                     _vm.RegRealName = "玩家";
-                    _vm.RegQuestion1 = "123"; _vm.RegAnswer1 = "123";
-                    _vm.RegQuestion2 = "123"; _vm.RegAnswer2 = "123";
+                    _vm.RegQuestion1 = q1; _vm.RegAnswer1 = a1;
+                    _vm.RegQuestion2 = q2; _vm.RegAnswer2 = a2;
                     _vm.RegBirthDate = "1980/01/01";
                     ShowGamePanel();
                 }
