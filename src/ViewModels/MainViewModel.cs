@@ -2342,13 +2342,13 @@ namespace ObbeLix.Client.ViewModels
             _aftRelay = null;
         }
 
-        public async Task<int> StartAftRelayAsync(string? engine = null, string? clientRoot = null)
+        public async Task<int> StartAftRelayAsync(string? engine = null, string? clientRoot = null, int upstreamPort = 7000)
         {
             if (!AftEngineInfo.IsAft(string.IsNullOrWhiteSpace(engine) ? EffectiveEngine : engine))
                 return 0;
             await StopAftRelayAsync();
             AftClientAssets.EnsureWidgetDll(clientRoot, m => OnLog?.Invoke(m));
-            var relay = new AftRelayServer("127.0.0.1", 7000, 0, "678678678", m => OnLog?.Invoke(m));
+            var relay = new AftRelayServer("127.0.0.1", upstreamPort, 0, "678678678", m => OnLog?.Invoke(m));
             try
             {
                 relay.Start();

@@ -1054,7 +1054,7 @@ namespace ObbeLix.Client.Views
 
             try
             {
-                int serverPort = ServerController.GatePorts(gameFolder).lg;
+                int serverPort = ServerController.GatePorts(ResolveConfigDir()).lg;
                 var engine = string.IsNullOrWhiteSpace(_vm.ConnectedEngine) ? _configEngine : _vm.ConnectedEngine;
 
                 if (Helpers.AftProtocol.AftEngineInfo.IsAft(engine))
@@ -1065,7 +1065,7 @@ namespace ObbeLix.Client.Views
                     // 启动本地中转，成功时登录器改连中转端口。
                     try
                     {
-                        var relayPort = await _vm.StartAftRelayAsync(engine, gameFolder);
+                        var relayPort = await _vm.StartAftRelayAsync(engine, gameFolder, serverPort);
                         if (relayPort > 0) serverPort = relayPort;
                     }
                     catch (Exception ex)
