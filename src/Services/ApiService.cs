@@ -794,6 +794,7 @@ public class ApiService : IDisposable
                 read += n;
                 onProgress?.Invoke(read, total);
             }
+            fs.Close();
             File.Move(tmp, destPath, overwrite: true);
             return true;
         }
@@ -860,6 +861,7 @@ public class ApiService : IDisposable
                 read += n;
                 onProgress?.Invoke(read, total);
             }
+            fs.Close();
             File.Move(tmp, destPath, overwrite: true);
             return (true, null, cost);
         }
