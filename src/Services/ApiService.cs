@@ -219,7 +219,12 @@ public class ApiService : IDisposable
     {
         try
         {
-            var resp = await PostPublic<object>("/api/v1/games/heartbeat", new { game_id = gameId });
+            // Send turns transport failures into a failed response; the heartbeat sends directly,
+            // so they reach the catch below and give null.
+            var req = new HttpRequestMessage(HttpMethod.Post, _baseUrl + "/api/v1/games/heartbeat")
+                { Content = new StringContent(JsonSerializer.Serialize(new { game_id = gameId }), Encoding.UTF8, "application/json") };
+            using var res = await _http.SendAsync(req);
+            var resp = JsonSerializer.Deserialize<ApiResponse<object>>(await res.Content.ReadAsStringAsync());
             // True only when the server reports success. A failed or null response gives false.
             if (resp != null && resp.Success) return true;
             return false;

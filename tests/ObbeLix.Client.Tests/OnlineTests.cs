@@ -89,6 +89,11 @@ public sealed class OnlineTests : IAsyncLifetime
         Assert.Equal("game not found", (await player.GetGameConnectInfoWithError("NOPE", "client", "HW-PLAYER")).error);
         Assert.DoesNotContain(await player.GetPublicGames(), g => g.GameID == code);
         Assert.False(await host.Heartbeat(code));
+        var closed = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        var port = ((IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        Assert.Null(await new ApiService($"http://127.0.0.1:{port}").Heartbeat(code)); // no answer: a network issue, not a reclaim
     }
 
     [Fact]
