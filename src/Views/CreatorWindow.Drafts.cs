@@ -20,8 +20,9 @@ namespace ObbeLix.Client.Views
         private async Task UploadImagesIfNeededAsync()
         {
             // Paths starting with "http" or "/" count as already uploaded, since the server
-            // returns relative paths. Only real local files are sent again.
-            var local = _imageItems.Where(x => !string.IsNullOrWhiteSpace(x.FilePath) && !x.FilePath.StartsWith("http", StringComparison.OrdinalIgnoreCase) && !x.FilePath.StartsWith("/")).ToList();
+            // returns relative paths. Only local files that still exist are sent: the upload skips
+            // missing ones, which would shift the URLs matched by position below.
+            var local = _imageItems.Where(x => !string.IsNullOrWhiteSpace(x.FilePath) && !x.FilePath.StartsWith("http", StringComparison.OrdinalIgnoreCase) && !x.FilePath.StartsWith("/") && File.Exists(x.FilePath)).ToList();
             if (local.Count == 0) return;
             // Images can only be attached to a saved draft, so callers must save first to get an
             // id.
