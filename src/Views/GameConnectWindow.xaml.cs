@@ -699,7 +699,7 @@ namespace ObbeLix.Client.Views
                     : "远程服务器";
                 TxtAnnounce.Text = !string.IsNullOrWhiteSpace(announcement) ? announcement : "暂无公告";
                 TxtShareCode.Text = _vm.CurrentGameId ?? "****";
-                SetPatchUrl(_vm.ConnectedPatchUrl);
+                if (!_isTestLogin) SetPatchUrl(_vm.ConnectedPatchUrl);
                 if (!_isTestLogin) ShareCodePanel.Visibility = Visibility.Visible;
                 BtnLaunch.Visibility = Visibility.Visible;
                 BtnDisconnect.Content = "断开连接";
