@@ -1160,7 +1160,8 @@ namespace ObbeLix.Client.Views
 
         private void Engine_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (!_isTestLogin) return;
+            // 窗口建好前代选的默认引擎（未识别、也未记录时的「星河」）不算选择，不写入 dorrolix.config。
+            if (!_isTestLogin || (!IsLoaded && string.IsNullOrWhiteSpace(_configEngine))) return;
             var engine = CmbEngine.SelectedItem?.ToString();
             if (string.IsNullOrWhiteSpace(engine)) return;
 
