@@ -668,6 +668,11 @@ namespace ObbeLix.Client.Views
                 {
                     CmbClientVer.SelectedItem = _configVer ?? "传奇世界1.999";
                     UpdateResolutionOptions(CmbClientVer.SelectedItem?.ToString());
+                    // 构造时只在 1.999 的候选里找过保存的分辨率；换成该客户端的候选后再按设置和 Config.ini 选回。
+                    var saved = Helpers.SettingsHelper.Load();
+                    int savedIdx = Array.FindIndex(_resolutions, r => r.Item1 == saved.GameScreenWidth && r.Item2 == saved.GameScreenHeight);
+                    if (savedIdx >= 0) CmbResolution.SelectedIndex = savedIdx;
+                    LoadResolutionFromClient();
                 }
                 finally { _suppressClientVerEvents = false; }
 
