@@ -274,7 +274,7 @@ namespace ObbeLix.Client.Views
                     DarkDialog.ShowInfo("请先在系统设置中配置客户端目录。");
                     return;
                 }
-                testClientData = Path.Combine(testClientData, "Data");
+                testClientData = Path.Combine(Helpers.ClientPathResolver.Resolve(testClientData) ?? testClientData, "Data");
                 if (!Directory.Exists(testClientData)) Directory.CreateDirectory(testClientData);
                 int fileCount = Directory.GetFiles(patchData, "*", SearchOption.AllDirectories).Length;
                 LblPatchStatus.Visibility = Visibility.Visible;
@@ -320,6 +320,7 @@ namespace ObbeLix.Client.Views
                     return;
                 }
             }
+            folder = Helpers.ClientPathResolver.Resolve(folder) ?? folder;
 
             // 非 http(s) 地址只提示用户手动下载
             if (!_patchUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) &&
@@ -426,6 +427,7 @@ namespace ObbeLix.Client.Views
                 DarkDialog.ShowWarning("请先在设置中配置游戏客户端目录");
                 return;
             }
+            folder = Helpers.ClientPathResolver.Resolve(folder) ?? folder;
 
             var srcFiles = Directory.GetFiles(_customLauncherDir, "*", SearchOption.AllDirectories);
             bool allMatch = true;
@@ -513,7 +515,7 @@ namespace ObbeLix.Client.Views
                 foreach (var folder in candidates)
                 {
                     if (string.IsNullOrWhiteSpace(folder)) continue;
-                    var iniPath = Path.Combine(folder, "Data", "Config.ini");
+                    var iniPath = Path.Combine(Helpers.ClientPathResolver.Resolve(folder) ?? folder, "Data", "Config.ini");
                     if (!File.Exists(iniPath)) continue;
 
                     var encoding = Encoding.GetEncoding("GBK");
@@ -942,7 +944,7 @@ namespace ObbeLix.Client.Views
 
             // 启动游戏前将全屏/窗口尺寸写入客户端 Config.ini
             // （若 Config.ini 中不存在相关项则添加；不会删除其他配置）
-            ApplySelectedResolution(_vm.PlayerGameFolderPath);
+            ApplySelectedResolution(Helpers.ClientPathResolver.Resolve(_vm.PlayerGameFolderPath) ?? _vm.PlayerGameFolderPath);
 
             _vm.LaunchGameCommand.Execute(null);
         }
