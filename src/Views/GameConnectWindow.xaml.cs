@@ -172,11 +172,16 @@ namespace ObbeLix.Client.Views
             ApplyResolutionSet(ResolutionsFor("传奇世界1.999"), keepCurrent: false);
 
             // 按设置里保存的窗口分辨率选中候选项；全屏默认不勾选。
+            SelectSavedResolution();
+            ChkFullScreen.IsChecked = false;
+        }
+
+        private void SelectSavedResolution()
+        {
             var s = Helpers.SettingsHelper.Load();
             int idx = Array.FindIndex(_resolutions,
                 r => r.Item1 == s.GameScreenWidth && r.Item2 == s.GameScreenHeight);
             if (idx >= 0) CmbResolution.SelectedIndex = idx;
-            ChkFullScreen.IsChecked = false;
         }
 
         private void ApplyResolutionSet((int, int)[] set, bool keepCurrent = true)
@@ -671,9 +676,7 @@ namespace ObbeLix.Client.Views
                     CmbClientVer.SelectedItem = _configVer ?? "传奇世界1.999";
                     UpdateResolutionOptions(CmbClientVer.SelectedItem?.ToString());
                     // 构造时只在 1.999 的候选里找过保存的分辨率；换成该客户端的候选后再按设置和 Config.ini 选回。
-                    var saved = Helpers.SettingsHelper.Load();
-                    int savedIdx = Array.FindIndex(_resolutions, r => r.Item1 == saved.GameScreenWidth && r.Item2 == saved.GameScreenHeight);
-                    if (savedIdx >= 0) CmbResolution.SelectedIndex = savedIdx;
+                    SelectSavedResolution();
                     LoadResolutionFromClient();
                 }
                 finally { _suppressClientVerEvents = false; }
