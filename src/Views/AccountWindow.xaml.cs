@@ -281,19 +281,6 @@ namespace ObbeLix.Client.Views
 
             try
             {
-                // Each call returns 3 characters drawn from the 62-character alphabet;
-                // GetInt32(62) yields 0..61, which exactly covers the indexes. That gives 62^3 =
-                // 238,328 possible values.
-                string RandomToken()
-                {
-                    var chars = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
-                    return new string(new[]
-                    {
-                        chars[RandomNumberGenerator.GetInt32(62)],
-                        chars[RandomNumberGenerator.GetInt32(62)],
-                        chars[RandomNumberGenerator.GetInt32(62)]
-                    });
-                }
                 var q1 = RandomToken(); var a1 = RandomToken(); var q2 = RandomToken(); var a2 = RandomToken();
                 // Registration sends an empty real name, the fixed birth date "1980/01/01" and
                 // four generated question/answer tokens.
@@ -318,6 +305,20 @@ namespace ObbeLix.Client.Views
             {
                 DarkDialog.ShowWarning("注册错误: " + ex.Message);
             }
+        }
+
+        // A recovery question or answer for a new account: 3 characters drawn from the 62-character
+        // alphabet; GetInt32(62) yields 0..61, which exactly covers the indexes. That gives 62^3 =
+        // 238,328 possible values.
+        internal static string RandomToken()
+        {
+            var chars = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789";
+            return new string(new[]
+            {
+                chars[RandomNumberGenerator.GetInt32(62)],
+                chars[RandomNumberGenerator.GetInt32(62)],
+                chars[RandomNumberGenerator.GetInt32(62)]
+            });
         }
 
         private void OrderGrid_LoadingRow(object sender, DataGridRowEventArgs e)

@@ -856,8 +856,7 @@ namespace ObbeLix.Client.Views
             BtnRegister.IsEnabled = false;
             try
             {
-                string RandomToken() => RandomNumberGenerator.GetString("ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789", 3);
-                var (q1, a1, q2, a2) = (RandomToken(), RandomToken(), RandomToken(), RandomToken());
+                var (q1, a1, q2, a2) = (AccountWindow.RandomToken(), AccountWindow.RandomToken(), AccountWindow.RandomToken(), AccountWindow.RandomToken());
                 var (result, err) = await _vm.RegisterUser(user, pass,
                     "玩家", q1, a1, q2, a2, "1980/01/01");
 
